@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+
+namespace CalmeVel {
+    public class WrappedProcess {
+        public readonly Process process;
+        protected readonly List<string> vstandardError = new List<string>();
+
+        protected readonly List<string> vstandardOutput = new List<string>();
+
+        public WrappedProcess(Process process) {
+            this.process = process;
+        }
+
+        public string[] standardOutput => vstandardOutput.ToArray();
+        public string[] standardError => vstandardError.ToArray();
+        public bool HasExited => process.HasExited;
+        public int ExitCode => process.ExitCode;
+        public nint MainWindowHandle => process.MainWindowHandle;
+
+        public void Refresh() {
+            process.Refresh();
+        }
+
+        public bool Start() {
+            process.StartInfo.RedirectStandardError = true;
+            process.StartInfo.RedirectStandardOutput = true;
+            process.StartInfo.UseShellExecute = false;
+            process.OutputDataReceived += outputHandler;
+            process.ErrorDataReceived += errHandler;
+            var s = process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return s;
+        }
+
+        public bool WaitForExit(int milliseconds = -1) {
+            return process.WaitForExit(milliseconds);
+        }
+
+        public bool WaitForInputIdle(int milliseconds = -1) {
+            return process.WaitForInputIdle(milliseconds);
+        }
+
+        private void outputHandler(object sender, DataReceivedEventArgs outline) {
+            vstandardOutput.Add(outline.Data ?? string.Empty);
+        }
+
+        private void errHandler(object sender, DataReceivedEventArgs outline) {
+            vstandardError.Add(outline.Data ?? string.Empty);
+        }
+    }
+}
