@@ -26,7 +26,7 @@ namespace CynoTec {
 
 			if (profileFolders.Count > 0) {
 				foreach (string key in profileFolders.Keys) {
-					ProcessProfile(profileFolders[key][0], profileFolders[key][0], profileFolders[key][1], profileFolders[key][1], processingOptions, true);
+					ProcessProfile(profileFolders[key][0], profileFolders[key][1], profileFolders[key][0], profileFolders[key][1], processingOptions, true);
 					processed = true;
 				}//foreach
 			}//if
