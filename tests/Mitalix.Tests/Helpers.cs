@@ -97,6 +97,21 @@ namespace Mitalix.Tests
             return (day - epoch).Ticks / 10;
         }
 
+        /// <summary>
+        /// A file of the repository, found above the test's folder
+        /// </summary>
+        public static string RepoFile(string relativePath)
+        {
+            for (string folder = AppDomain.CurrentDomain.BaseDirectory; folder != null; folder = Path.GetDirectoryName(folder))
+            {
+                if (File.Exists(Path.Combine(folder, relativePath)))
+                {
+                    return Path.Combine(folder, relativePath);
+                }
+            }
+            throw new FileNotFoundException(relativePath);
+        }
+
         public static long Count(DataEntry entry, DataEntryUpdateType type)
         {
             return DataCounters.overallDataCounters.GetCounterTotal(entry, type);

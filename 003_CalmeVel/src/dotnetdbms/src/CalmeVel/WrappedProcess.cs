@@ -35,7 +35,12 @@ namespace CalmeVel {
         }
 
         public bool WaitForExit(int milliseconds = -1) {
-            return process.WaitForExit(milliseconds);
+            bool exited = process.WaitForExit(milliseconds);
+            if (exited) {
+                // only the overload without a timeout waits for the output handlers to finish
+                process.WaitForExit();
+            }
+            return exited;
         }
 
         public bool WaitForInputIdle(int milliseconds = -1) {
