@@ -11,7 +11,7 @@ namespace Mitalix.Tests
 {
     public class ChromeTests
     {
-        public static readonly DateTime Today = new DateTime(2026, 12, 10);
+        public static readonly DateTime Today = DateTime.Today;
 
         private static long Day(int daysAgo)
         {

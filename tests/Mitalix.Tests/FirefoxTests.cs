@@ -27,7 +27,7 @@ namespace Mitalix.Tests
         /// <summary>
         /// A Firefox profile with Firefox's table layouts: five places (one bookmarked), their favicons, and cookies
         /// </summary>
-        private static string MakeProfile(string profile)
+        public static string MakeProfile(string profile)
         {
             string padding = new string('x', 20000);
             Db.Exec(Path.Combine(profile, "places.sqlite"),
@@ -141,7 +141,7 @@ namespace Mitalix.Tests
 
                 new FirefoxHandler().AnalyseFirefox(profile, local, profile, local, options);
 
-                Assert.Equal(3, Db.Count(DataEntry.FirefoxHistory, DataEntryUpdateType.TotalDelete) - historyBefore);
+                Assert.Equal(2, Db.Count(DataEntry.FirefoxHistory, DataEntryUpdateType.TotalDelete) - historyBefore);
                 Assert.Equal(2, Db.Count(DataEntry.FirefoxCookies, DataEntryUpdateType.TotalDelete) - cookiesBefore);
                 Assert.Equal(1, Db.Count(DataEntry.FirefoxCookies, DataEntryUpdateType.ThirdPartyBaseDomainDelete) - thirdPartyBefore);
                 Assert.Equal(700, DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxTemp, DataEntryUpdateType.error) - cacheBefore);

@@ -42,7 +42,7 @@ namespace LorlaTro
         {
             try
             {
-                Report(RetentionCondition(today, retentionCount), null, DataEntryUpdateType.TotalDelete);
+                Report(RemovableOnly(RetentionCondition(today, retentionCount)), null, DataEntryUpdateType.TotalDelete);
                 Report("", null, DataEntryUpdateType.Unknown);
                 return true;
             }
@@ -135,9 +135,17 @@ namespace LorlaTro
             return string.Format(" {0} < {1} ", _lastVisitColumn, ConvertToUTC(cutoff));
         }
 
+        /// <summary>
+        /// The condition, less the places that must stay
+        /// </summary>
+        private string RemovableOnly(string condition)
+        {
+            return string.Format("( {0} ){1}", condition, _keepCondition.Length > 0 ? " AND " + _keepCondition : "");
+        }
+
         private void Remove(string condition, List<MitalixDataLogger> dataLoggers, DataEntryUpdateType dataType)
         {
-            condition = string.Format("( {0} ){1}", condition, _keepCondition.Length > 0 ? " AND " + _keepCondition : "");
+            condition = RemovableOnly(condition);
             Report(condition, dataLoggers, dataType);
             Execute(string.Format("DELETE FROM {0} WHERE {1}", _placesTable, condition));
         }
