@@ -59,6 +59,27 @@ namespace Mitalix.Tests
         }
 
         [Fact]
+        public void OnlyPathsOnTheHomeDriveMoveToTheHomeShare()
+        {
+            string drive = Environment.GetEnvironmentVariable("HOMEDRIVE"), share = Environment.GetEnvironmentVariable("HOMESHARE");
+            var resolver = new MitalixHomePath();
+            try
+            {
+                Environment.SetEnvironmentVariable("HOMEDRIVE", "H:");
+                Environment.SetEnvironmentVariable("HOMESHARE", @"\\server\home\me\");
+                Assert.Equal(@"\\server\home\me\AppData\Chrome", resolver.ResolveHomeShare(@"h:\AppData\Chrome"));
+                Assert.Equal(@"C:\Users\me", resolver.ResolveHomeShare(@"C:\Users\me"));
+                Environment.SetEnvironmentVariable("HOMESHARE", null);
+                Assert.Equal(@"H:\AppData", resolver.ResolveHomeShare(@"H:\AppData"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HOMEDRIVE", drive);
+                Environment.SetEnvironmentVariable("HOMESHARE", share);
+            }
+        }
+
+        [Fact]
         public void JsonPropertyRemoval()
         {
             using (var temp = new TempFolder())
