@@ -66,11 +66,6 @@ namespace Mitalix.Tests
             return profile;
         }
 
-        private static string Rows(string profile, string db, string sql)
-        {
-            return Db.Column(Path.Combine(profile, db), sql);
-        }
-
         [Fact]
         public void HistoryKeepsRetainedAndKeySitesAndReconcilesTopSitesAndFavicons()
         {
@@ -86,13 +81,13 @@ namespace Mitalix.Tests
 
                 Assert.True(new ChromeHandler().ProcessChrome(profile, temp.Path, profile, options, true));
 
-                Assert.Equal("1,3", Rows(profile, "history", "SELECT id FROM urls ORDER BY id"));
-                Assert.Equal("1,3", Rows(profile, "history", "SELECT url FROM visits ORDER BY url"));
-                Assert.Equal("0", Rows(profile, "history", "PRAGMA freelist_count"));
-                Assert.Equal("https://www.recent.com/", Rows(profile, "top sites", "SELECT url FROM top_sites"));
-                Assert.Equal("https://www.recent.com/", Rows(profile, "favicons", "SELECT page_url FROM icon_mapping"));
-                Assert.Equal("1", Rows(profile, "favicons", "SELECT id FROM favicons"));
-                Assert.Equal("1", Rows(profile, "favicons", "SELECT icon_id FROM favicon_bitmaps"));
+                Assert.Equal("1,3", Db.Rows(profile, "history", "SELECT id FROM urls ORDER BY id"));
+                Assert.Equal("1,3", Db.Rows(profile, "history", "SELECT url FROM visits ORDER BY url"));
+                Assert.Equal("0", Db.Rows(profile, "history", "PRAGMA freelist_count"));
+                Assert.Equal("https://www.recent.com/", Db.Rows(profile, "top sites", "SELECT url FROM top_sites"));
+                Assert.Equal("https://www.recent.com/", Db.Rows(profile, "favicons", "SELECT page_url FROM icon_mapping"));
+                Assert.Equal("1", Db.Rows(profile, "favicons", "SELECT id FROM favicons"));
+                Assert.Equal("1", Db.Rows(profile, "favicons", "SELECT icon_id FROM favicon_bitmaps"));
             }
         }
 
@@ -113,7 +108,7 @@ namespace Mitalix.Tests
 
                 Assert.True(new ChromeHandler().ProcessChrome(profile, temp.Path, profile, options, true));
 
-                Assert.Equal("KEY,SID", Rows(profile, "cookies", "SELECT name FROM cookies ORDER BY name"));
+                Assert.Equal("KEY,SID", Db.Rows(profile, "cookies", "SELECT name FROM cookies ORDER BY name"));
             }
         }
 
@@ -245,8 +240,8 @@ namespace Mitalix.Tests
                 Assert.Equal(1, Db.Count(DataEntry.Cookie, DataEntryUpdateType.rule4) - expiredBefore);
                 Assert.Equal(1000, DataCounters.overallDataCounters.GetDiskTotal(DataEntry.ChromeTemp, DataEntryUpdateType.OverallTotal) - cacheBefore);
                 Assert.Equal(300, DataCounters.overallDataCounters.GetDiskTotal(DataEntry.ChromeDOM, DataEntryUpdateType.OverallTotal) - domBefore);
-                Assert.Equal("4", Rows(profile, "history", "SELECT count(*) FROM urls"));
-                Assert.Equal("7", Rows(profile, "cookies", "SELECT count(*) FROM cookies"));
+                Assert.Equal("4", Db.Rows(profile, "history", "SELECT count(*) FROM urls"));
+                Assert.Equal("7", Db.Rows(profile, "cookies", "SELECT count(*) FROM cookies"));
                 Assert.True(temp.Exists("default/Cache/data_0"));
                 Assert.True(temp.Exists("default/Local Storage/https_site_0.localstorage"));
             }

@@ -61,11 +61,6 @@ namespace Mitalix.Tests
             return new Dictionary<string, string[]> { { "default", new[] { roaming, local } } };
         }
 
-        private static string Rows(string profile, string db, string sql)
-        {
-            return Db.Column(Path.Combine(profile, db), sql);
-        }
-
         [Fact]
         public void HistoryKeepsRetainedKeyAndBookmarkedPlacesAndReconcilesFavicons()
         {
@@ -78,11 +73,11 @@ namespace Mitalix.Tests
 
                 Assert.True(new FirefoxHandler().ProcessFireFox(Profile(profile, Path.Combine(temp.Path, "local")), options));
 
-                Assert.Equal("1,3,5,6", Rows(profile, "places.sqlite", "SELECT id FROM moz_places ORDER BY id"));
-                Assert.Equal("1,3,5", Rows(profile, "places.sqlite", "SELECT place_id FROM moz_historyvisits ORDER BY place_id"));
-                Assert.Equal("0", Rows(profile, "places.sqlite", "PRAGMA freelist_count"));
-                Assert.Equal("https://www.recent.com/", Rows(profile, "favicons.sqlite", "SELECT page_url FROM moz_pages_w_icons"));
-                Assert.Equal("1,3", Rows(profile, "favicons.sqlite", "SELECT id FROM moz_icons ORDER BY id"));
+                Assert.Equal("1,3,5,6", Db.Rows(profile, "places.sqlite", "SELECT id FROM moz_places ORDER BY id"));
+                Assert.Equal("1,3,5", Db.Rows(profile, "places.sqlite", "SELECT place_id FROM moz_historyvisits ORDER BY place_id"));
+                Assert.Equal("0", Db.Rows(profile, "places.sqlite", "PRAGMA freelist_count"));
+                Assert.Equal("https://www.recent.com/", Db.Rows(profile, "favicons.sqlite", "SELECT page_url FROM moz_pages_w_icons"));
+                Assert.Equal("1,3", Db.Rows(profile, "favicons.sqlite", "SELECT id FROM moz_icons ORDER BY id"));
             }
         }
 
@@ -99,7 +94,7 @@ namespace Mitalix.Tests
 
                 new FirefoxHandler().ProcessFireFox(Profile(profile, Path.Combine(temp.Path, "local")), options);
 
-                Assert.Equal("KEY,SID", Rows(profile, "cookies.sqlite", "SELECT name FROM moz_cookies ORDER BY name"));
+                Assert.Equal("KEY,SID", Db.Rows(profile, "cookies.sqlite", "SELECT name FROM moz_cookies ORDER BY name"));
             }
         }
 
@@ -145,8 +140,8 @@ namespace Mitalix.Tests
                 Assert.Equal(2, Db.Count(DataEntry.FirefoxCookies, DataEntryUpdateType.TotalDelete) - cookiesBefore);
                 Assert.Equal(1, Db.Count(DataEntry.FirefoxCookies, DataEntryUpdateType.ThirdPartyBaseDomainDelete) - thirdPartyBefore);
                 Assert.Equal(700, DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxTemp, DataEntryUpdateType.error) - cacheBefore);
-                Assert.Equal("6", Rows(profile, "places.sqlite", "SELECT count(*) FROM moz_places"));
-                Assert.Equal("7", Rows(profile, "cookies.sqlite", "SELECT count(*) FROM moz_cookies"));
+                Assert.Equal("6", Db.Rows(profile, "places.sqlite", "SELECT count(*) FROM moz_places"));
+                Assert.Equal("7", Db.Rows(profile, "cookies.sqlite", "SELECT count(*) FROM moz_cookies"));
                 Assert.True(temp.Exists("local/cache2/entries/A1"));
             }
         }
@@ -205,8 +200,8 @@ namespace Mitalix.Tests
                     Environment.SetEnvironmentVariable("localappdata", previousLocalAppData);
                 }
 
-                Assert.Equal("4", Rows(Path.Combine(roaming, "Mozilla", "Firefox", "Profiles", "abcd.default"), "places.sqlite", "SELECT count(*) FROM moz_places"));
-                Assert.Equal("4", Rows(absolute, "places.sqlite", "SELECT count(*) FROM moz_places"));
+                Assert.Equal("4", Db.Rows(Path.Combine(roaming, "Mozilla", "Firefox", "Profiles", "abcd.default"), "places.sqlite", "SELECT count(*) FROM moz_places"));
+                Assert.Equal("4", Db.Rows(absolute, "places.sqlite", "SELECT count(*) FROM moz_places"));
                 Assert.False(temp.Exists("local/Mozilla/Firefox/Profiles/abcd.default/cache2"));
             }
         }

@@ -90,6 +90,14 @@ namespace Mitalix.Tests
         }
 
         /// <summary>
+        /// The first column of each row of a DB in the profile folder
+        /// </summary>
+        public static string Rows(string profile, string db, string sql)
+        {
+            return Column(Path.Combine(profile, db), sql);
+        }
+
+        /// <summary>
         /// Microseconds since the epoch for a day relative to the test's today
         /// </summary>
         public static long Micro(DateTime epoch, DateTime day)
