@@ -160,6 +160,8 @@ namespace Mitalix.Tests
                 options.chromeRemovePNACL = options.chromeRemoveTempAndDumpFiles = options.chromeRemoveDOMData = true;
 
                 string profile = Path.Combine(temp.Path, "Default");
+                Assert.True(new ChromeHandler().ProcessChrome(profile, temp.Path, profile, options, false));
+                Assert.All(removed, file => Assert.True(temp.Exists(file)));
                 Assert.True(new ChromeHandler().ProcessChrome(profile, temp.Path, profile, options, true));
 
                 Assert.DoesNotContain(removed, temp.Exists);
@@ -209,6 +211,8 @@ namespace Mitalix.Tests
                 Assert.True(temp.Exists("Default/Extensions/bbb"));
 
                 options.chromeRemoveExtensionType = 2;
+                handler.ProcessChrome(profile, temp.Path, profile, options, false);
+                Assert.True(temp.Exists("Default/Extensions/bbb"));
                 handler.ProcessChrome(profile, temp.Path, profile, options, true);
                 Assert.Empty(Directory.GetDirectories(Path.Combine(profile, "Extensions")));
                 Assert.Equal("{\"extensions\":{\"settings\":{}}}", File.ReadAllText(preferences));
@@ -298,10 +302,22 @@ namespace Mitalix.Tests
                     Registry.CurrentUser.DeleteSubKeyTree(new ChromeHandler().PolicyKey);
                     Assert.True(new ChromeHandler().ProcessChrome(options));
                     Assert.Equal("2", Db.Column(Path.Combine(userData, "default", "history"), "SELECT count(*) FROM urls"));
+
+                    // a machine policy key without the value leaves it to the user's key, whose Chrome variables are expanded
+                    using (Registry.LocalMachine.CreateSubKey(new ChromeHandler().PolicyKey))
+                    using (RegistryKey key = Registry.CurrentUser.CreateSubKey(new ChromeHandler().PolicyKey))
+                    {
+                        key.SetValue("UserDataDir", "${profile}\\policy");
+                    }
+                    Environment.SetEnvironmentVariable("USERPROFILE", temp.Path);
+                    Assert.Equal(new[] { temp.Path + "\\policy", temp.Path + "\\policy" }, new ChromeHandler().ResolveChromeEntries());
                 }
                 finally
                 {
                     Environment.SetEnvironmentVariable("userprofile", previousProfile);
+                    Environment.SetEnvironmentVariable("USERPROFILE", null);
+                    Registry.LocalMachine.DeleteSubKeyTree(new ChromeHandler().PolicyKey, false);
+                    Registry.CurrentUser.DeleteSubKeyTree(new ChromeHandler().PolicyKey, false);
                 }
             }
         }

@@ -54,8 +54,8 @@ namespace QuavoZo
             string userDataLocationString = GetRegistryValue("UserDataDir", CHROME_SOURCE_FOLDER).ToLower();
             string diskCacheLocationString = GetRegistryValue("DiskCacheDir", userDataLocationString).ToLower();
 
-            userDataLocationString = _homePathresolver.ResolveHomeShare(userDataLocationString);
-            diskCacheLocationString = _homePathresolver.ResolveHomeShare(diskCacheLocationString);
+            userDataLocationString = _homePathresolver.ResolveHomeShare(ExpandChomeVars(userDataLocationString));
+            diskCacheLocationString = _homePathresolver.ResolveHomeShare(ExpandChomeVars(diskCacheLocationString));
 
             return new[] { userDataLocationString, diskCacheLocationString };
         }
@@ -64,7 +64,7 @@ namespace QuavoZo
         {
             using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(this.PolicyKey))
             {
-                if (registryKey != null)
+                if (registryKey != null && registryKey.GetValue(name) != null)
                 {
                     return registryKey.GetValue(name, defaultString).ToString();
                 }
@@ -496,7 +496,7 @@ namespace QuavoZo
                     }
                 }
 
-                if (processingDetails.chromeRemoveTempCachedFiles) 
+                if (processingDetails.chromeRemoveTempCachedFiles && removeFiles)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Processing Chrome temporary cache data");
 
@@ -513,7 +513,7 @@ namespace QuavoZo
                     }
                 }
 
-                if (processingDetails.chromeRemovePepperFlash)
+                if (processingDetails.chromeRemovePepperFlash && removeFiles)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Processing Chrome PepperFlash");
 
@@ -524,7 +524,7 @@ namespace QuavoZo
                     status = chromeCleaner.DeleteDirectory(directory, true);
                 }
 
-                if (processingDetails.chromeRemovePNACL)
+                if (processingDetails.chromeRemovePNACL && removeFiles)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Processing Chrome PNACL");
 
@@ -534,7 +534,7 @@ namespace QuavoZo
                     status = chromeCleaner.DeleteDirectory(directory, true);
                 }
 
-                if (processingDetails.chromeRemoveTempAndDumpFiles)
+                if (processingDetails.chromeRemoveTempAndDumpFiles && removeFiles)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Processing temporary and crash dump files");
                     if (!chromeCleaner.DeleteFiles(string.Format("{0}", userDataLocation), "*.tmp", true)
@@ -572,7 +572,7 @@ namespace QuavoZo
                     }
                 }
 
-                if (processingDetails.chromeRemoveExtensions)
+                if (processingDetails.chromeRemoveExtensions && removeFiles)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Processing Chrome extension data");
                     string directory = Environment.ExpandEnvironmentVariables(string.Format("{0}\\Default\\Extensions", userDataLocation));
@@ -617,7 +617,7 @@ namespace QuavoZo
                     }
                 }
 
-                if (processingDetails.chromeRemoveExtensionLocales)
+                if (processingDetails.chromeRemoveExtensionLocales && removeFiles)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Processing Chrome extension locales");
                     chromeCleaner.RemoveExtensionLocales(processingDetails.chromeExtensionLocales);
