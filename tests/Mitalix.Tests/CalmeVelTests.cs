@@ -73,6 +73,8 @@ namespace Mitalix.Tests
                     Assert.True(webCache.OpenDB());
                     webCache.UpdateFileSizes("Container_1", new Dictionary<long, long> { { 12, 999 } });
                     Assert.True(webCache.UpdateCookieEntryContents("Container_2", 22, Encoding.ASCII.GetBytes("gone")));
+                    Assert.False(webCache.UpdateCookieEntryContents("Container_2", 99, Encoding.ASCII.GetBytes("none")));
+                    Assert.False(webCache.UpdateCookieEntryContents("Container_9", 22, Encoding.ASCII.GetBytes("none")));
                     Assert.True(webCache.RemoveTableEntries("Container_1", new List<long> { 11, 13 }));
                     Assert.True(webCache.RemoveContainerTableEntries(new List<long> { 3 }));
                     Assert.True(webCache.RemoveCookieTableEntries("Container_2", new List<long> { 21000 }));

@@ -660,7 +660,6 @@ namespace CalmeVel
                         Api.JetCloseTable(session, tableId);
                         tableId = JET_TABLEID.Nil;
                     }
-                    s = true;
                 }
                 finally
                 {

@@ -193,7 +193,7 @@ namespace CalmeVel
 
             // Enumerate windows (top-level only) to find a candiate:
             IntPtr topWindow = wProc.MainWindowHandle;
-            for (IntPtr h = GetWindow(topWindow, GW_ENABLEDPOPUP); h != IntPtr.Zero && h != topWindow; h = GetWindow(topWindow, GW_ENABLEDPOPUP))
+            for (IntPtr h = GetWindow(topWindow, GW_ENABLEDPOPUP), last = IntPtr.Zero; h != IntPtr.Zero && h != topWindow && h != last; last = h, h = GetWindow(topWindow, GW_ENABLEDPOPUP))
             {
                 SendMessage(h, WM_SYSCOMMAND, SC_CLOSE, 0);
             }
