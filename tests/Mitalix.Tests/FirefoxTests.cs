@@ -126,13 +126,15 @@ namespace Mitalix.Tests
                 string profile = MakeProfile(Path.Combine(temp.Path, "roaming"));
                 string local = Path.Combine(temp.Path, "local");
                 temp.File("local/cache2/entries/A1", new string('c', 700));
+                temp.File("roaming/storage/default/https+++site.com/ls/data.sqlite", new string('d', 500));
                 var options = Options();
-                options.IsAuditOnlyMode = options.firefoxHistory = options.firefoxCookies = options.firefoxCookiesThirdParty = options.firefoxRemoveTempData = true;
+                options.IsAuditOnlyMode = options.firefoxHistory = options.firefoxCookies = options.firefoxCookiesThirdParty = options.firefoxRemoveTempData = options.firefoxRemoveDOMData = true;
                 options.firefoxHistoryCount = options.firefoxCookiesCount = 30;
                 long historyBefore = Db.Count(DataEntry.FirefoxHistory, DataEntryUpdateType.TotalDelete);
                 long cookiesBefore = Db.Count(DataEntry.FirefoxCookies, DataEntryUpdateType.TotalDelete);
                 long thirdPartyBefore = Db.Count(DataEntry.FirefoxCookies, DataEntryUpdateType.ThirdPartyBaseDomainDelete);
                 long cacheBefore = DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxTemp, DataEntryUpdateType.error);
+                long domBefore = DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxDOM, DataEntryUpdateType.error);
 
                 new FirefoxHandler().AnalyseFirefox(profile, local, profile, local, options);
 
@@ -140,6 +142,8 @@ namespace Mitalix.Tests
                 Assert.Equal(2, Db.Count(DataEntry.FirefoxCookies, DataEntryUpdateType.TotalDelete) - cookiesBefore);
                 Assert.Equal(1, Db.Count(DataEntry.FirefoxCookies, DataEntryUpdateType.ThirdPartyBaseDomainDelete) - thirdPartyBefore);
                 Assert.Equal(700, DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxTemp, DataEntryUpdateType.error) - cacheBefore);
+                Assert.Equal(500, DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxDOM, DataEntryUpdateType.error) - domBefore);
+                Assert.True(temp.Exists("roaming/storage/default/https+++site.com/ls/data.sqlite"));
                 Assert.Equal("6", Db.Rows(profile, "places.sqlite", "SELECT count(*) FROM moz_places"));
                 Assert.Equal("7", Db.Rows(profile, "cookies.sqlite", "SELECT count(*) FROM moz_cookies"));
                 Assert.True(temp.Exists("local/cache2/entries/A1"));
@@ -181,7 +185,7 @@ namespace Mitalix.Tests
                 temp.File("local/Mozilla/Firefox/Profiles/abcd.default/cache2/A1");
                 temp.File("roaming/Mozilla/Firefox/profiles.ini",
                     "[General]\nStartWithLastProfile=1\n\n[Profile0]\nName=default\nIsRelative=1\nPath=Profiles/abcd.default\n\n" +
-                    $"[Profile1]\nName=work\nIsRelative=0\nPath={absolute}\n");
+                    $"[Profile1]\nName = work\nIsRelative = 0\nPath = {absolute}\n");
                 var options = Options();
                 options.firefoxHistory = options.firefoxRemoveTempData = true;
                 options.firefoxHistoryCount = 30;

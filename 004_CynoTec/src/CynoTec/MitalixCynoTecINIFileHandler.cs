@@ -37,7 +37,7 @@ namespace CynoTec
                             string[] data = lineEntry.Split(new char[] { '=' });
                             if (data.Length == 2)
                             {
-                                INISections[currSection].Add(data[0].ToUpper(), data[1]);
+                                INISections[currSection].Add(data[0].Trim().ToUpper(), data[1].Trim());
                             }
                         }
                     }

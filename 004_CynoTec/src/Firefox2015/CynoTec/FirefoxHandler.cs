@@ -202,7 +202,7 @@ namespace CynoTec {
 
 					//if this run process DOM stores too - explicit control to allow auto do history/cookie and just select programs on environment
 
-					string domFolder = string.Format(@"{0}\storage\default folder", mainProfileLocationFile);
+					string domFolder = string.Format(@"{0}\storage\default", mainProfileLocationFile);
 					MitalixLogger.Log(LoggingLevel.debug, $"DOM folder {domFolder}");
 					if (Directory.Exists(domFolder) == true) {
 						long domDirSize = fileManager.GetDirectorySize(domFolder);
