@@ -20,7 +20,7 @@ namespace LorlaTro
         private readonly DataEntry _dataEntry;
         private readonly DbType _dbType;
 
-        /// <param name="keepCondition">Condition true for places that must stay whatever the rules say; empty for none</param>
+        /// <param name="keepCondition">Condition true for places that may go, false for those that must stay whatever the rules say; empty when all may go</param>
         /// <param name="removeVisitsSql">Removes the visits whose place is gone</param>
         protected MitalixHistoryCleaner(string dataFolder, string dbFileName, DateTime epoch, string placesTable, string lastVisitColumn,
             string keepCondition, string removeVisitsSql, BrowserType browser, DataEntry dataEntry, DbType dbType)
