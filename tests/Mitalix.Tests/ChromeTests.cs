@@ -288,6 +288,7 @@ namespace Mitalix.Tests
                 string userData = Path.Combine(temp.Path, "appdata", "local", "google", "chrome", "user data");
                 MakeProfile(userData, "default");
                 string previousProfile = Environment.GetEnvironmentVariable("userprofile");
+                string previousUpperProfile = Environment.GetEnvironmentVariable("USERPROFILE");
                 Environment.SetEnvironmentVariable("userprofile", temp.Path);
                 try
                 {
@@ -315,7 +316,7 @@ namespace Mitalix.Tests
                 finally
                 {
                     Environment.SetEnvironmentVariable("userprofile", previousProfile);
-                    Environment.SetEnvironmentVariable("USERPROFILE", null);
+                    Environment.SetEnvironmentVariable("USERPROFILE", previousUpperProfile);
                     Registry.LocalMachine.DeleteSubKeyTree(new ChromeHandler().PolicyKey, false);
                     Registry.CurrentUser.DeleteSubKeyTree(new ChromeHandler().PolicyKey, false);
                 }
