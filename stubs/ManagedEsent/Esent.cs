@@ -1,6 +1,6 @@
 // STAND-IN for the ManagedEsent package (namespace Microsoft.Isam.Esent.Interop) and for ESENT, Windows' own
 // database engine, neither of which can be had here. It holds exactly the types and members that
-// 003_CalmeVel/src/CalmeVel/EsentLib.cs calls, written from those calls.
+// CalmeVel/src/CalmeVel/EsentLib.cs calls, written from those calls.
 //
 // File layout: the database file is a SQLite file with one table per ESENT table, of the same name. Each column
 // holds the bytes that ESENT would hand back: Int64 / Int32 / Int16 little-endian, Unicode text as UTF-16LE,
