@@ -36,7 +36,7 @@ namespace CalmeVel
             catch (Exception e)
             {
                 MitalixLogger.Log(LoggingLevel.Error, e, "Utility repair failed");
-                MitalixLogger.Log(LoggingLevel.Debug, e, "Esentutl.exe failed");
+                MitalixLogger.Log(LoggingLevel.Normal, e, "Esentutl.exe failed");
                 throw;
             }
             MitalixLogger.FunctionExit();
@@ -59,14 +59,14 @@ namespace CalmeVel
                 }
                 else
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug, String.Format("Recover bypassed as the log file {0} is not present", logpath));
+                    MitalixLogger.Log(LoggingLevel.Normal, String.Format("Recover bypassed as the log file {0} is not present", logpath));
                     retVal = true;
                 }
             }
             catch (Exception e)
             {
                 MitalixLogger.Log(LoggingLevel.Error, e, "Utility recovery failed");
-                MitalixLogger.Log(LoggingLevel.Debug, e, "Esentutl.exe failed");
+                MitalixLogger.Log(LoggingLevel.Normal, e, "Esentutl.exe failed");
                 throw;
             }
             MitalixLogger.FunctionExit();
@@ -90,14 +90,14 @@ namespace CalmeVel
                 }
                 else
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug, String.Format("Recover bypassed as the log file {0} is not present", logpath));
+                    MitalixLogger.Log(LoggingLevel.Normal, String.Format("Recover bypassed as the log file {0} is not present", logpath));
                     retVal = true;
                 }
             }
             catch (Exception e)
             {
                 MitalixLogger.Log(LoggingLevel.Error, e, "Utility recovery failed");
-                MitalixLogger.Log(LoggingLevel.Debug, e, "Esentutl.exe failed");
+                MitalixLogger.Log(LoggingLevel.Normal, e, "Esentutl.exe failed");
                 throw;
             }
             MitalixLogger.FunctionExit();
@@ -116,7 +116,7 @@ namespace CalmeVel
             catch (Exception e)
             {
                 MitalixLogger.Log(LoggingLevel.Error, e, "Utility defrag failed");
-                MitalixLogger.Log(LoggingLevel.Debug, e, "Esentutl.exe failed");
+                MitalixLogger.Log(LoggingLevel.Normal, e, "Esentutl.exe failed");
                 throw;
             }
             MitalixLogger.FunctionExit();
@@ -145,7 +145,7 @@ namespace CalmeVel
 
                 bool exit = w.WaitForExit(MAX_RUNTIME);
 
-                MitalixLogger.Log(LoggingLevel.Debug, String.Format("Esent utility exited with {0}", exit));
+                MitalixLogger.Log(LoggingLevel.Normal, String.Format("Esent utility exited with {0}", exit));
                 if (!exit)
                 {
                     CloseEsentUtlDialogs(w);
@@ -161,7 +161,7 @@ namespace CalmeVel
                     {
                         sb.Append(String.Format("\t\t{0}\r\n", s));
                     }
-                    MitalixLogger.Log(LoggingLevel.Debug, String.Format("Err: {0}", sb.ToString()));
+                    MitalixLogger.Log(LoggingLevel.Normal, String.Format("Err: {0}", sb.ToString()));
                 }
 
                 String[] info = w.standardOutput;
@@ -173,7 +173,7 @@ namespace CalmeVel
                     {
                         sb.Append(String.Format("\t\t{0}\r\n", s));
                     }
-                    MitalixLogger.Log(LoggingLevel.Debug, String.Format("Out: {0}", sb.ToString()));
+                    MitalixLogger.Log(LoggingLevel.Normal, String.Format("Out: {0}", sb.ToString()));
                 }
             }
             return retVal;
@@ -183,7 +183,7 @@ namespace CalmeVel
         {
             Environment.SpecialFolder sysDir = Environment.SpecialFolder.System;
             String utlPath = Path.Combine(Environment.GetFolderPath(sysDir), "esentutl.exe");
-            MitalixLogger.Log(LoggingLevel.Debug, String.Format("looking for esentutl at {0}", utlPath));
+            MitalixLogger.Log(LoggingLevel.Normal, String.Format("looking for esentutl at {0}", utlPath));
             return utlPath;
         }
 

@@ -116,7 +116,7 @@ namespace QuavoZo
                     {
                         if (historyFileHandler.IsDBAccessible())
                         {
-                            MitalixLogger.Log(LoggingLevel.Debug, "Analysing Chrome history DB");
+                            MitalixLogger.Log(LoggingLevel.Normal, "Analysing Chrome history DB");
                             historyFileHandler.AnalyseDetails(todayDate,
                                     processingOptions.chromeHistoryCount);
                         }
@@ -131,7 +131,7 @@ namespace QuavoZo
                         DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Chrome, uncompressedSize, 0);
                     }
 
-                    MitalixLogger.Log(LoggingLevel.Debug, "Analysing Chrome Top Sites DB");
+                    MitalixLogger.Log(LoggingLevel.Normal, "Analysing Chrome Top Sites DB");
                     historyFileTemp = string.Format("{0}\\top sites", expandedDBPath);
                     historyFileTemp = Environment.ExpandEnvironmentVariables(historyFileTemp);
                     MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Top Sites DB {0}", historyFileTemp));
@@ -141,7 +141,7 @@ namespace QuavoZo
                         DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Chrome, uncompressedSize, 0);
                     }
 
-                    MitalixLogger.Log(LoggingLevel.Debug, "Analysing Chrome FavIcons DB");
+                    MitalixLogger.Log(LoggingLevel.Normal, "Analysing Chrome FavIcons DB");
                     historyFileTemp = string.Format("{0}\\favicons", expandedDBPath);
                     historyFileTemp = Environment.ExpandEnvironmentVariables(historyFileTemp);
                     MitalixLogger.Log(LoggingLevel.Verbose, string.Format("FavIcons DB {0}", historyFileTemp));
@@ -161,7 +161,7 @@ namespace QuavoZo
                     {
                         if (cookieFileHandler.IsDBAccessible())
                         {
-                            MitalixLogger.Log(LoggingLevel.Debug, "Analysing Chrome cookies DB");
+                            MitalixLogger.Log(LoggingLevel.Normal, "Analysing Chrome cookies DB");
                             cookieFileHandler.AnalyseDetails(todayDate,
                                 processingOptions.chromeCookiesCount,
                                 processingOptions.chromeCookiesExpired,
@@ -217,7 +217,7 @@ namespace QuavoZo
                     {
                         foreach (string file in Directory.EnumerateFiles(historyFileTemp))
                         {
-                            MitalixLogger.Log(LoggingLevel.Debug, string.Format("DOM folder check file {0}", file));
+                            MitalixLogger.Log(LoggingLevel.Normal, string.Format("DOM folder check file {0}", file));
                             if (!file.ToLower().Contains("chrome-extension_"))
                             {
                                 var uncompressedSize = FileManager.GetFileSize(file);
@@ -342,7 +342,7 @@ namespace QuavoZo
                         if (historyFileHandler.IsDBAccessible())
                         {
                             status = true;
-                            MitalixLogger.Log(LoggingLevel.Debug, "Processing Chrome history DB");
+                            MitalixLogger.Log(LoggingLevel.Normal, "Processing Chrome history DB");
                             historyFileHandler.ClearHistory(processingDetails.chromeHistoryCount, cookieRetentionDays,
                                     processingDetails.chromeHistoryCount > -1 ? processingDetails.chromeHistoryCountActiveDays : false,
                                     todayDate,
@@ -371,7 +371,7 @@ namespace QuavoZo
                         if (historyFileHandler.IsDBAccessible())
                         {
                             status = true;
-                            MitalixLogger.Log(LoggingLevel.Debug, "Processing Chrome history DB");
+                            MitalixLogger.Log(LoggingLevel.Normal, "Processing Chrome history DB");
                             historyFileHandler.ClearHistory(999999, -1, false,
                                     todayDate,
                                     null,
@@ -400,7 +400,7 @@ namespace QuavoZo
                         if (cookieFileHandler.IsDBAccessible())
                         {
                             status = true;
-                            MitalixLogger.Log(LoggingLevel.Debug, "Processing Chrome cookies DB");
+                            MitalixLogger.Log(LoggingLevel.Normal, "Processing Chrome cookies DB");
                             cookieFileHandler.ClearCookies(processingDetails.chromeCookiesCount,
                                     processingDetails.chromeCookieCountActiveDays,
                                     processingDetails.chromeCookiesExpired,
@@ -433,7 +433,7 @@ namespace QuavoZo
                         if (cookieFileHandler.IsDBAccessible())
                         {
                             status = true;
-                            MitalixLogger.Log(LoggingLevel.Debug, "Processing Chrome cookies DB");
+                            MitalixLogger.Log(LoggingLevel.Normal, "Processing Chrome cookies DB");
                             cookieFileHandler.ClearCookies(99999,
                                     false,
                                     false,
@@ -556,7 +556,7 @@ namespace QuavoZo
                         status = true;
                         foreach (string file in Directory.EnumerateFiles(directory))
                         {
-                            MitalixLogger.Log(LoggingLevel.Debug, string.Format("DOM folder check file {0}", file));
+                            MitalixLogger.Log(LoggingLevel.Normal, string.Format("DOM folder check file {0}", file));
                             if (!file.ToLower().Contains("chrome-extension_"))
                             {
                                 var uncompressedSize = FileManager.GetFileSize(file);
@@ -565,7 +565,7 @@ namespace QuavoZo
                                 if (removeFiles)
                                 {
                                     fileManager.RemoveFile(file, true);
-                                    MitalixLogger.Log(LoggingLevel.Debug, string.Format("DOM folder check file {0} ... removed", file));
+                                    MitalixLogger.Log(LoggingLevel.Normal, string.Format("DOM folder check file {0} ... removed", file));
                                 }
                             }
                         }
@@ -632,7 +632,7 @@ namespace QuavoZo
             {
                 if (topSitesFileHandler.IsDBAccessible())
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug, "Processing Chrome Top Sites DB");
+                    MitalixLogger.Log(LoggingLevel.Normal, "Processing Chrome Top Sites DB");
                     if (!auditMode)
                     {
                         topSitesFileHandler.ClearTopSites();
@@ -648,7 +648,7 @@ namespace QuavoZo
             {
                 if (favIconsFileHandler.IsDBAccessible())
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug, "Processing Chrome FavIcons DB");
+                    MitalixLogger.Log(LoggingLevel.Normal, "Processing Chrome FavIcons DB");
                     if (!auditMode)
                     {
                         favIconsFileHandler.ClearFavIcons();

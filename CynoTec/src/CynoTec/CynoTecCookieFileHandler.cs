@@ -90,9 +90,9 @@ namespace CynoTec
                     using (SQLiteCommand sqlAttach = _sqlDB.CreateCommand())
                     {
                         sqlAttach.CommandText = string.Format("attach '{0}' as historyDB;", GenerateDBLocation("places.sqlite").Replace("'", "''"));
-                        MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("SQL: Attach history DB:{0}", sqlAttach.CommandText));
+                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL: Attach history DB:{0}", sqlAttach.CommandText));
                         sqlAttach.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("Attached history DB"));
+                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("Attached history DB"));
                     }
                 }
 
@@ -301,9 +301,9 @@ namespace CynoTec
                     using (SQLiteCommand sqlAttach = _sqlDB.CreateCommand())
                     {
                         sqlAttach.CommandText = string.Format("attach '{0}' as historyDB;", GenerateDBLocation("places.sqlite").Replace("'", "''"));
-                        MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("SQL: Attach history DB:{0}", sqlAttach.CommandText));
+                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL: Attach history DB:{0}", sqlAttach.CommandText));
                         sqlAttach.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("Attached history DB"));
+                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("Attached history DB"));
                     }
                 }
 
@@ -399,7 +399,7 @@ namespace CynoTec
                 }
 
                 sqlQuery.CommandText = sqlDataDisplayCommandSQL.ToString();
-                MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("Cookie delete SQL: {0}", sqlQuery.CommandText));
+                MitalixLogger.Log(LoggingLevel.Trace, string.Format("Cookie delete SQL: {0}", sqlQuery.CommandText));
 
                 using (SQLiteDataReader sqlData = sqlQuery.ExecuteReader())
                 {
@@ -450,10 +450,10 @@ namespace CynoTec
                 sqlDataDisplayCommandSQL.Append(searchString);
 
                 sqlQuery.CommandText = sqlDataDisplayCommandSQL.ToString();
-                MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("cookies:{0}", sqlQuery.CommandText));
+                MitalixLogger.Log(LoggingLevel.Trace, string.Format("cookies:{0}", sqlQuery.CommandText));
 
                 int noRemoved = sqlQuery.ExecuteNonQuery();
-                MitalixLogger.Log(LoggingLevel.Detailed, string.Format("Removed {0} cookie entries", noRemoved));
+                MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Removed {0} cookie entries", noRemoved));
             }
         }
 
@@ -473,10 +473,10 @@ namespace CynoTec
                         sqlDataDisplayCommandSQL.Append(" VACUUM;");
 
                         sqlQuery.CommandText = sqlDataDisplayCommandSQL.ToString();
-                        MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("compress cookie:{0}", sqlDataDisplayCommandSQL.ToString()));
+                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("compress cookie:{0}", sqlDataDisplayCommandSQL.ToString()));
 
                         int result = sqlQuery.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Detailed, string.Format("Compress cookie {0} entries", result));
+                        MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Compress cookie {0} entries", result));
                         retValue = true;
                     }
 
@@ -487,7 +487,7 @@ namespace CynoTec
                 }
 
                 long newDBDataSize = FileManager.GetFileSize(_dbLocation);
-                MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("Processing filesize {0} before {1} after {2}", _dbLocation, currentDBDataSize, newDBDataSize));
+                MitalixLogger.Log(LoggingLevel.Trace, string.Format("Processing filesize {0} before {1} after {2}", _dbLocation, currentDBDataSize, newDBDataSize));
                 DataCounters.overallDataCounters.UpdateCompressionStats(DbType.FirefoxSQLite, currentDBDataSize, newDBDataSize);
             }
             catch (Exception outerException)

@@ -29,9 +29,9 @@ namespace CynoTec
                 using (SQLiteCommand sqlAttach = _sqlDB.CreateCommand())
                 {
                     sqlAttach.CommandText = string.Format("attach '{0}' as historyDB;", GenerateDBLocation("places.sqlite").Replace("'", "''"));
-                    MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("SQL: Attach history DB:{0}", sqlAttach.CommandText));
+                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL: Attach history DB:{0}", sqlAttach.CommandText));
                     sqlAttach.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("Attached history DB"));
+                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("Attached history DB"));
                 }
 
                 using (SQLiteCommand sqlQuery = _sqlDB.CreateCommand())
@@ -47,10 +47,10 @@ namespace CynoTec
                     sqlDataDisplayCommandSQL.Append(") ");
 
                     sqlQuery.CommandText = sqlDataDisplayCommandSQL.ToString();
-                    MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("SQL remove icon_mapping:{0}", sqlQuery.CommandText));
+                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL remove icon_mapping:{0}", sqlQuery.CommandText));
 
                     int noRemoved = sqlQuery.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("Removed {0} favicons entries", noRemoved));
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Removed {0} favicons entries", noRemoved));
                 }
 
                 using (SQLiteCommand sqlQuery = _sqlDB.CreateCommand())
@@ -66,10 +66,10 @@ namespace CynoTec
                     sqlDataDisplayCommandSQL.Append(") ");
                     
                     sqlQuery.CommandText = sqlDataDisplayCommandSQL.ToString();
-                    MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("SQL remove favicons page mapings:{0}", sqlQuery.CommandText));
+                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL remove favicons page mapings:{0}", sqlQuery.CommandText));
 
                     int noRemoved = sqlQuery.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("Removed {0} favicons entries", noRemoved));
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Removed {0} favicons entries", noRemoved));
                 }
 
                 using (SQLiteCommand sqlQuery = _sqlDB.CreateCommand())
@@ -85,10 +85,10 @@ namespace CynoTec
                     sqlDataDisplayCommandSQL.Append(") ");
     
                     sqlQuery.CommandText = sqlDataDisplayCommandSQL.ToString();
-                    MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("SQL remove favicon_bitmaps:{0}", sqlQuery.CommandText));
+                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL remove favicon_bitmaps:{0}", sqlQuery.CommandText));
 
                     int noRemoved = sqlQuery.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("Removed {0} favicon icons", noRemoved));
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Removed {0} favicon icons", noRemoved));
                 }
 
                 using (SQLiteCommand sqlQuery = _sqlDB.CreateCommand())
@@ -105,10 +105,10 @@ namespace CynoTec
                     sqlDataDisplayCommandSQL.Append(") ");
                     
                     sqlQuery.CommandText = sqlDataDisplayCommandSQL.ToString();
-                    MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("SQL remove favicon_bitmaps2:{0}", sqlQuery.CommandText));
+                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL remove favicon_bitmaps2:{0}", sqlQuery.CommandText));
 
                     int noRemoved = sqlQuery.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("Removed {0} favicon icons", noRemoved));
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Removed {0} favicon icons", noRemoved));
                 }
 
                 retValue = true;
@@ -164,10 +164,10 @@ namespace CynoTec
                         sqlDataDisplayCommandSQL.Append(" VACUUM;");
 
                         sqlQuery.CommandText = sqlDataDisplayCommandSQL.ToString();
-                        MitalixLogger.Log(LoggingLevel.VeryDetailed, string.Format("compress favicons:{0}", sqlDataDisplayCommandSQL.ToString()));
+                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("compress favicons:{0}", sqlDataDisplayCommandSQL.ToString()));
 
                         int result = sqlQuery.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Detailed, string.Format("Compress favicons {0} entries", result));
+                        MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Compress favicons {0} entries", result));
                         retValue = true;
                     }
 

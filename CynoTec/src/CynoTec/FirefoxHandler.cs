@@ -48,7 +48,7 @@ namespace CynoTec {
 						string name = profileProcessor.GetEntry(section, "Name", "Unknown");  //not important
 						string pathI = profileProcessor.GetEntry(section, "Path", ".");  //.\\8hijk2244.auditmode
 
-						MitalixLogger.Log(LoggingLevel.full, $"Processing profile folder {name}");
+						MitalixLogger.Log(LoggingLevel.Auditing, $"Processing profile folder {name}");
 
 						string profileLocation = pathI;
 						string profileFolderLocationPathAppData = pathI;
@@ -60,7 +60,7 @@ namespace CynoTec {
 
 						profileFolders.Add(name, new string[] { profileLocation, profileFolderLocationPathAppData });
 
-						MitalixLogger.Log(LoggingLevel.full, $"Processing profile folder {name} ... Completed");
+						MitalixLogger.Log(LoggingLevel.Auditing, $"Processing profile folder {name} ... Completed");
 					}//if
 				}//foreach
 			}//if
@@ -76,7 +76,7 @@ namespace CynoTec {
 					string name = iniEntries.GetEntry(section, "Name", "Unknown");  //not important
 					string pathI = iniEntries.GetEntry(section, "Path", ".");  //.\\8hijk2244.auditmode
 
-					MitalixLogger.Log(LoggingLevel.full, $"Processing profile {name}");
+					MitalixLogger.Log(LoggingLevel.Auditing, $"Processing profile {name}");
 
 					string profileLocation = pathI;
 					string profileLocationPathAppData = pathI;
@@ -88,7 +88,7 @@ namespace CynoTec {
 
 					ProcessProfile(profileLocation, profileLocationPathAppData, profileLocation, profileLocationPathAppData, processingOptions);
 
-					MitalixLogger.Log(LoggingLevel.full, $"Processing profile {name} ... Completed");
+					MitalixLogger.Log(LoggingLevel.Auditing, $"Processing profile {name} ... Completed");
 
 				}//if
 			}//foreach
@@ -98,7 +98,7 @@ namespace CynoTec {
 			//favicons
 			using (FirefoxFavIconsCleaner favIconsCleaner = new FirefoxFavIconsCleaner(mainLocation)) {
 				if (favIconsCleaner.IsDBAccessible() == true) {
-					MitalixLogger.Log(LoggingLevel.normal, "Processing Firefox FavIcons DB");
+					MitalixLogger.Log(LoggingLevel.Normal, "Processing Firefox FavIcons DB");
 					if (auditOnly == false) {
 						favIconsCleaner.ClearFavIcons();
 					}//if
@@ -119,20 +119,20 @@ namespace CynoTec {
 			mainProfileLocationFile = Environment.ExpandEnvironmentVariables(mainProfileLocationFile);
 			secondaryProfileLocationFile = Environment.ExpandEnvironmentVariables(secondaryProfileLocationFile);
 
-			MitalixLogger.Log(LoggingLevel.debug, $"Main folder: {mainProfileLocation}");
-			MitalixLogger.Log(LoggingLevel.debug, $"Secondary folder: {secondaryProfileLocation}");
+			MitalixLogger.Log(LoggingLevel.Verbose, $"Main folder: {mainProfileLocation}");
+			MitalixLogger.Log(LoggingLevel.Verbose, $"Secondary folder: {secondaryProfileLocation}");
 
 			using (FileManager fileManager = new FileManager()) {
 
 				DateTime todayDate = new DateTime(processingOptions.todayDate.Year, processingOptions.todayDate.Month, processingOptions.todayDate.Day);
 
 				if (processingOptions.firefoxHistory == true) {
-					MitalixLogger.Log(LoggingLevel.full, "Analysing firefox history");
+					MitalixLogger.Log(LoggingLevel.Auditing, "Analysing firefox history");
 
 					//firefox history cleaner
 					using (FirefoxHistoryCleaner firefoxHistoryCleaner = new FirefoxHistoryCleaner(mainProfileLocation)) {
 						if (firefoxHistoryCleaner.IsDBAccessible() == true) {
-							MitalixLogger.Log(LoggingLevel.normal, "Analysing Firefox history DB");
+							MitalixLogger.Log(LoggingLevel.Normal, "Analysing Firefox history DB");
 							firefoxHistoryCleaner.AnalyseDetails(todayDate, processingOptions.firefoxHistoryCount);
 
 						}//if
@@ -140,7 +140,7 @@ namespace CynoTec {
 
 					string histDBLocation = $@"{mainProfileLocation}\places.sqlite";
 					histDBLocation = System.Environment.ExpandEnvironmentVariables(histDBLocation);
-					MitalixLogger.Log(LoggingLevel.debug, $"history DB {histDBLocation}");
+					MitalixLogger.Log(LoggingLevel.Verbose, $"history DB {histDBLocation}");
 					if (File.Exists(histDBLocation) == true) {
 						long histDBSize = FileManager.GetFileSize(histDBLocation);
 						DataCounters.overallDataCounters.UpdateCompressionStats(DbType.details, histDBSize, 0);
@@ -148,7 +148,7 @@ namespace CynoTec {
 
 					string favIconDBLocation = $@"{mainProfileLocation}\favicons.sqlite";
 					favIconDBLocation = System.Environment.ExpandEnvironmentVariables(favIconDBLocation);
-					MitalixLogger.Log(LoggingLevel.debug, $"favicons DB {favIconDBLocation}");
+					MitalixLogger.Log(LoggingLevel.Verbose, $"favicons DB {favIconDBLocation}");
 					if (File.Exists(favIconDBLocation) == true) {
 						long favIconDBSize = FileManager.GetFileSize(favIconDBLocation);
 						DataCounters.overallDataCounters.UpdateCompressionStats(DbType.details, favIconDBSize, 0);
@@ -156,12 +156,12 @@ namespace CynoTec {
 				}//if
 
 				if (processingOptions.firefoxCookies == true) {
-					MitalixLogger.Log(LoggingLevel.full, "Analysing Firefox cookies");
+					MitalixLogger.Log(LoggingLevel.Auditing, "Analysing Firefox cookies");
 
 					//firefox cookie cleaner
 					using (FirefoxCookieCleaner firefoxCookieCleaner = new FirefoxCookieCleaner(mainProfileLocation)) {
 						if (firefoxCookieCleaner.IsDBAccessible() == true) {
-							MitalixLogger.Log(LoggingLevel.normal, "Processing Firefox cookies DB");
+							MitalixLogger.Log(LoggingLevel.Normal, "Processing Firefox cookies DB");
 							firefoxCookieCleaner.AnalyseDetails(todayDate, processingOptions.firefoxCookiesCount, processingOptions.firefoxCookiesExpired, processingOptions.firefoxCookiesThirdParty,
 								processingOptions.firefoxCookiesThirdPartyType, processingOptions.firefoxCookieThirdPartyNames);
 						}//if
@@ -169,7 +169,7 @@ namespace CynoTec {
 
 					string cookDBLocation = $@"{mainProfileLocation}\cookies.sqlite";
 					cookDBLocation = System.Environment.ExpandEnvironmentVariables(cookDBLocation);
-					MitalixLogger.Log(LoggingLevel.debug, $"cookie DB {cookDBLocation}");
+					MitalixLogger.Log(LoggingLevel.Verbose, $"cookie DB {cookDBLocation}");
 					if (File.Exists(cookDBLocation) == true) {
 						long cookDBSize = FileManager.GetFileSize(cookDBLocation);
 						DataCounters.overallDataCounters.UpdateCompressionStats(DbType.details, cookDBSize, 0);
@@ -178,18 +178,18 @@ namespace CynoTec {
 				}//if
 
 				if (processingOptions.firefoxRemoveTempData == true) {
-					MitalixLogger.Log(LoggingLevel.full, "Analysing Firefox temp data");
+					MitalixLogger.Log(LoggingLevel.Auditing, "Analysing Firefox temp data");
 
 					//if this run process temp stores too - explicit control to allow auto do history/cookie and just select programs on environment
 					string tempFolder = $@"{secondaryProfileLocationFile}\cache2";
-					MitalixLogger.Log(LoggingLevel.debug, $"Temp cache folder {tempFolder}");
+					MitalixLogger.Log(LoggingLevel.Verbose, $"Temp cache folder {tempFolder}");
 					if (Directory.Exists(tempFolder) == true) {
 						long tempDirSize = fileManager.GetDirectorySize(tempFolder);
 						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxTemp, DataEntryUpdateType.error, tempDirSize);
 					}//if
 
 					tempFolder = $@"{secondaryProfileLocationFile}\offlinecache";
-					MitalixLogger.Log(LoggingLevel.debug, $"Temp offline folder {tempFolder}");
+					MitalixLogger.Log(LoggingLevel.Verbose, $"Temp offline folder {tempFolder}");
 					if (Directory.Exists(tempFolder) == true) {
 						long tempDirSize = fileManager.GetDirectorySize(tempFolder);
 						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxTemp, DataEntryUpdateType.error, tempDirSize);
@@ -198,12 +198,12 @@ namespace CynoTec {
 				}//if
 
 				if (processingOptions.firefoxRemoveDOMData == true) {
-					MitalixLogger.Log(LoggingLevel.full, "Analysing Firefox DOM data");
+					MitalixLogger.Log(LoggingLevel.Auditing, "Analysing Firefox DOM data");
 
 					//if this run process DOM stores too - explicit control to allow auto do history/cookie and just select programs on environment
 
 					string domFolder = string.Format(@"{0}\storage\default", mainProfileLocationFile);
-					MitalixLogger.Log(LoggingLevel.debug, $"DOM folder {domFolder}");
+					MitalixLogger.Log(LoggingLevel.Verbose, $"DOM folder {domFolder}");
 					if (Directory.Exists(domFolder) == true) {
 						long domDirSize = fileManager.GetDirectorySize(domFolder);
 						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.error, domDirSize);
@@ -211,7 +211,7 @@ namespace CynoTec {
 
 					string domDBLocation = $@"{mainProfileLocation}\webappsstore.sqlite";
 					domDBLocation = System.Environment.ExpandEnvironmentVariables(domDBLocation);
-					MitalixLogger.Log(LoggingLevel.debug, $"webstore DB {domDBLocation}");
+					MitalixLogger.Log(LoggingLevel.Verbose, $"webstore DB {domDBLocation}");
 					if (File.Exists(domDBLocation) == true) {
 						long domDBSize = FileManager.GetFileSize(domDBLocation);
 						DataCounters.overallDataCounters.UpdateCompressionStats(DbType.details, domDBSize, 0);
@@ -230,8 +230,8 @@ namespace CynoTec {
 			mainProfileLocationFile = _homePathresolver.ResolveHomeShare(Environment.ExpandEnvironmentVariables(mainProfileLocationFile));
 			secondaryProfileLocationFile = _homePathresolver.ResolveHomeShare(Environment.ExpandEnvironmentVariables(secondaryProfileLocationFile));
 
-			MitalixLogger.Log(LoggingLevel.debug, $"Main folder: {mainProfileLocation}");
-			MitalixLogger.Log(LoggingLevel.debug, $"Secondary folder: {secondaryProfileLocation}");
+			MitalixLogger.Log(LoggingLevel.Verbose, $"Main folder: {mainProfileLocation}");
+			MitalixLogger.Log(LoggingLevel.Verbose, $"Secondary folder: {secondaryProfileLocation}");
 
 			DateTime todayDate = new DateTime(processingOptions.todayDate.Year, processingOptions.todayDate.Month, processingOptions.todayDate.Day);
 
@@ -240,7 +240,7 @@ namespace CynoTec {
 
 				if (processingOptions.firefoxCookies == true && processingOptions.firefoxCookiesThirdParty == true) {
 					//have to determine the cookie collection retention length and then set it in Firefox to delete history up to that point so data reconciles
-					MitalixLogger.Log(LoggingLevel.full, "Getting Firefox Cookie retention length to ensure history retains that minimum");
+					MitalixLogger.Log(LoggingLevel.Auditing, "Getting Firefox Cookie retention length to ensure history retains that minimum");
 					using (FirefoxCookieCleaner firefoxCookieCleaner = new FirefoxCookieCleaner(mainProfileLocation)) {
 						if (firefoxCookieCleaner.IsDBAccessible() == true) {
 							cookieRetentionDays = firefoxCookieCleaner.GetCookieRetentionPeriod(processingOptions.firefoxCookiesCount, processingOptions.firefoxCookieCountActiveDays, todayDate);
@@ -248,12 +248,12 @@ namespace CynoTec {
 					}//using
 				}//if
 
-				MitalixLogger.Log(LoggingLevel.full, "Processing firefox history");
+				MitalixLogger.Log(LoggingLevel.Auditing, "Processing firefox history");
 
 				//firefox history cleaner
 				using (FirefoxHistoryCleaner firefoxHistoryCleaner = new FirefoxHistoryCleaner(mainProfileLocation)) {
 					if (firefoxHistoryCleaner.IsDBAccessible() == true) {
-						MitalixLogger.Log(LoggingLevel.normal, "Processing Firefox history DB");
+						MitalixLogger.Log(LoggingLevel.Normal, "Processing Firefox history DB");
 
 						firefoxHistoryCleaner.ClearHistory(processingOptions.firefoxHistoryCount, cookieRetentionDays, (processingOptions.firefoxHistoryCount > -1 ? processingOptions.firefoxHistoryCountActiveDays : false), todayDate,
 							(processingOptions.keySiteRetentionHistory == true ? processingOptions.keySiteRetentionList : null), (processingOptions.blackListHistory == true ? processingOptions.blackListSiteList : null),
@@ -271,12 +271,12 @@ namespace CynoTec {
 			} else {
 				//still can have Black or Keep list going on so must open the history DB to check that
 				if (processingOptions.blackListHistory == true) {
-					MitalixLogger.Log(LoggingLevel.full, "Processing Firefox history black list");
+					MitalixLogger.Log(LoggingLevel.Auditing, "Processing Firefox history black list");
 
 					//firefox history cleaner
 					using (FirefoxHistoryCleaner firefoxHistoryCleaner = new FirefoxHistoryCleaner(mainProfileLocation)) {
 						if (firefoxHistoryCleaner.IsDBAccessible() == true) {
-							MitalixLogger.Log(LoggingLevel.normal, "Processing Firefox history DB");
+							MitalixLogger.Log(LoggingLevel.Normal, "Processing Firefox history DB");
 
 							firefoxHistoryCleaner.ClearHistory(999999, -1, false, todayDate, null, (processingOptions.blackListHistory == true ? processingOptions.blackListSiteList : null),
 								processingOptions.firefoxDataCollectionRequired, false, processingOptions.firefoxDataCollectionPath, processingOptions.firefoxDataCollectionAnon, processingOptions.firefoxAzureDataCollection,
@@ -294,12 +294,12 @@ namespace CynoTec {
 			}//if
 
 			if (processingOptions.firefoxCookies == true) {
-				MitalixLogger.Log(LoggingLevel.full, "Processing Firefox cookies");
+				MitalixLogger.Log(LoggingLevel.Auditing, "Processing Firefox cookies");
 
 				//firefox cookie cleaner
 				using (FirefoxCookieCleaner firefoxCookieCleaner = new FirefoxCookieCleaner(mainProfileLocation)) {
 					if (firefoxCookieCleaner.IsDBAccessible() == true) {
-						MitalixLogger.Log(LoggingLevel.normal, "Processing Firefox cookies DB");
+						MitalixLogger.Log(LoggingLevel.Normal, "Processing Firefox cookies DB");
 
 						firefoxCookieCleaner.ClearCookies(processingOptions.firefoxCookiesCount, processingOptions.firefoxCookieCountActiveDays, processingOptions.firefoxCookiesExpired, processingOptions.firefoxCookiesThirdParty,
 							processingOptions.firefoxCookiesThirdPartyType, todayDate,
@@ -315,12 +315,12 @@ namespace CynoTec {
 			} else {
 				//still can have Black or Keep list going on so must open the cookies DB to check that
 				if (processingOptions.blackListCookies == true) {
-					MitalixLogger.Log(LoggingLevel.full, "Processing Firefox cookies black list");
+					MitalixLogger.Log(LoggingLevel.Auditing, "Processing Firefox cookies black list");
 
 					//firefox cookie cleaner
 					using (FirefoxCookieCleaner firefoxCookieCleaner = new FirefoxCookieCleaner(mainProfileLocation)) {
 						if (firefoxCookieCleaner.IsDBAccessible() == true) {
-							MitalixLogger.Log(LoggingLevel.normal, "Processing Firefox cookies DB");
+							MitalixLogger.Log(LoggingLevel.Normal, "Processing Firefox cookies DB");
 
 							firefoxCookieCleaner.ClearCookies(99999, false, false, processingOptions.firefoxCookiesThirdParty,
 								processingOptions.firefoxCookiesThirdPartyType, todayDate,
@@ -340,11 +340,11 @@ namespace CynoTec {
 			using (FileManager fileManager = new FileManager()) {
 
 				if (processingOptions.firefoxRemoveTempData == true) {
-					MitalixLogger.Log(LoggingLevel.full, "Processing Firefox temp data");
+					MitalixLogger.Log(LoggingLevel.Auditing, "Processing Firefox temp data");
 
 					//if this run process temp stores too - explicit control to allow auto do history/cookie and just select programs on environment
 					string tempFolder = $@"{secondaryProfileLocationFile}\cache2";
-					MitalixLogger.Log(LoggingLevel.debug, $"Temp cache folder {tempFolder}");
+					MitalixLogger.Log(LoggingLevel.Verbose, $"Temp cache folder {tempFolder}");
 					if (Directory.Exists(tempFolder) == true) {
 						long tempDirSize = fileManager.GetDirectorySize(tempFolder);
 						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxTemp, DataEntryUpdateType.saved, tempDirSize);
@@ -355,7 +355,7 @@ namespace CynoTec {
 					}//if
 
 					tempFolder = $@"{secondaryProfileLocationFile}\offlinecache";
-					MitalixLogger.Log(LoggingLevel.debug, $"Temp offline folder {tempFolder}");
+					MitalixLogger.Log(LoggingLevel.Verbose, $"Temp offline folder {tempFolder}");
 					if (Directory.Exists(tempFolder) == true) {
 						long tempDirSize = fileManager.GetDirectorySize(tempFolder);
 						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxTemp, DataEntryUpdateType.saved, tempDirSize);
@@ -366,12 +366,12 @@ namespace CynoTec {
 				}//if
 
 				if (processingOptions.firefoxRemoveDOMData == true) {
-					MitalixLogger.Log(LoggingLevel.full, "Processing Firefox DOM data");
+					MitalixLogger.Log(LoggingLevel.Auditing, "Processing Firefox DOM data");
 
 					//if this run process DOM stores too - explicit control to allow auto do history/cookie and just select programs on environment
 
 					string domFolder = string.Format(@"{0}\storage\default folder", mainProfileLocationFile);
-					MitalixLogger.Log(LoggingLevel.debug, $"DOM folder {domFolder}");
+					MitalixLogger.Log(LoggingLevel.Verbose, $"DOM folder {domFolder}");
 					if (Directory.Exists(domFolder) == true) {
 						long domDirSize = fileManager.GetDirectorySize(domFolder);
 						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.saved, domDirSize);
@@ -381,7 +381,7 @@ namespace CynoTec {
 					}//if
 
 					domFolder = string.Format(@"{0}\storage\default", mainProfileLocationFile);
-					MitalixLogger.Log(LoggingLevel.debug, $"DOM folder {domFolder}");
+					MitalixLogger.Log(LoggingLevel.Verbose, $"DOM folder {domFolder}");
 					if (Directory.Exists(domFolder) == true) {
 						long domDirSize = fileManager.GetDirectorySize(domFolder);
 						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.saved, domDirSize);
@@ -392,7 +392,7 @@ namespace CynoTec {
 
 					string domDBLocation = $@"{mainProfileLocation}\webappsstore.sqlite";
 					domDBLocation = System.Environment.ExpandEnvironmentVariables(domDBLocation);
-					MitalixLogger.Log(LoggingLevel.debug, $"cookie DB {domDBLocation}");
+					MitalixLogger.Log(LoggingLevel.Verbose, $"cookie DB {domDBLocation}");
 					if (File.Exists(domDBLocation) == true) {
 						long domDBSize = FileManager.GetFileSize(domDBLocation);
 						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.error, domDBSize);

@@ -13,7 +13,7 @@ namespace CynoTec
 
         public MitalixINIHandler(string fileName)
         {
-            MitalixLogger.Log(LoggingLevel.Detailed, string.Format("INI {0} being processed", fileName));
+            MitalixLogger.Log(LoggingLevel.Verbose, string.Format("INI {0} being processed", fileName));
 
             try
             {

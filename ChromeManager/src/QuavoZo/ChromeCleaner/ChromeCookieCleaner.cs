@@ -132,9 +132,9 @@ namespace QuavoZo
                         // Attach the database
                         cmdAttach.CommandText = "attach @dbLocation as historyDB;";
                         cmdAttach.Parameters.AddWithValue("@dbLocation", GenerateDBLocation("history"));
-                        MitalixLogger.Log(LoggingLevel.trace, string.Format("SQL: Attach history DB:{0}", cmdAttach.CommandText));
+                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL: Attach history DB:{0}", cmdAttach.CommandText));
                         cmdAttach.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.trace, string.Format("Attached history DB"));
+                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("Attached history DB"));
                     }
                 }
 
@@ -165,7 +165,7 @@ namespace QuavoZo
             }
             catch(Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.exception, ex, "Clearing Chrome Cookies");
+                MitalixLogger.Log(LoggingLevel.Error, ex, "Clearing Chrome Cookies");
                 success = false;
             }
 
@@ -357,9 +357,9 @@ namespace QuavoZo
                         // Attach the database
                         cmdAttach.CommandText = "attach @dbLocation as historyDB;";
                         cmdAttach.Parameters.AddWithValue("@dbLocation", GenerateDBLocation("history"));
-                        MitalixLogger.Log(LoggingLevel.trace, string.Format("SQL: Attach history DB:{0}", cmdAttach.CommandText));
+                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL: Attach history DB:{0}", cmdAttach.CommandText));
                         cmdAttach.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.trace, string.Format("Attached history DB"));
+                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("Attached history DB"));
                     }
                 }
 
@@ -405,7 +405,7 @@ namespace QuavoZo
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.exception, ex, "Clearing Chrome Cookies");
+                MitalixLogger.Log(LoggingLevel.Error, ex, "Clearing Chrome Cookies");
                 success = false;
             }
 
@@ -436,7 +436,7 @@ namespace QuavoZo
                     sqlString.Append(searchString);
                 }
                 cmd.CommandText = sqlString.ToString();
-                MitalixLogger.Log(LoggingLevel.trace, string.Format("Cookie report SQL: {0}", cmd.CommandText));
+                MitalixLogger.Log(LoggingLevel.Trace, string.Format("Cookie report SQL: {0}", cmd.CommandText));
                 using (SQLiteDataReader reader = cmd.ExecuteReader())
                 {
                     while (reader.Read())
@@ -463,7 +463,7 @@ namespace QuavoZo
                     }
                     reader.Close();
                 }
-                MitalixLogger.Log(LoggingLevel.trace, string.Format("Cookie report SQL completed"));
+                MitalixLogger.Log(LoggingLevel.Trace, string.Format("Cookie report SQL completed"));
 
                 // Update the data counters
                 DataCounters.overallDataCounters.UpdateCounterTotals(DataEntry.Cookie, dataType, count);
@@ -481,9 +481,9 @@ namespace QuavoZo
                 baseSQL.Append("WHERE ");
                 baseSQL.Append(searchString);
                 cmd.CommandText = baseSQL.ToString();
-                MitalixLogger.Log(LoggingLevel.trace, string.Format("cookies:{0}", cmd.CommandText));
+                MitalixLogger.Log(LoggingLevel.Trace, string.Format("cookies:{0}", cmd.CommandText));
                 int rowCount = cmd.ExecuteNonQuery();
-                MitalixLogger.Log(LoggingLevel.debug, string.Format("Removed {0} cookie entries", rowCount));
+                MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Removed {0} cookie entries", rowCount));
             }
         }
 
@@ -508,9 +508,9 @@ namespace QuavoZo
                         baseSQL.Append(" VACUUM;");
 
                         cmd.CommandText = baseSQL.ToString();
-                        MitalixLogger.Log(LoggingLevel.trace, string.Format("compress cookie:{0}", baseSQL.ToString()));
+                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("compress cookie:{0}", baseSQL.ToString()));
                         int rowCount = cmd.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.debug, string.Format("Compress cookie {0} entries", rowCount));
+                        MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Compress cookie {0} entries", rowCount));
                         success = true;
                     }
 
@@ -526,7 +526,7 @@ namespace QuavoZo
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.exception, ex, "Compressing Chrome Cookies");
+                MitalixLogger.Log(LoggingLevel.Error, ex, "Compressing Chrome Cookies");
                 success = false;
             }
 

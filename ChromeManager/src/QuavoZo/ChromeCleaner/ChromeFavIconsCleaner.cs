@@ -25,9 +25,9 @@ namespace QuavoZo
                     // Attach the database
                     cmdAttach.CommandText = "attach @dbLocation as historyDB;";
                     cmdAttach.Parameters.AddWithValue("@dbLocation", GenerateDBLocation("history"));
-                    MitalixLogger.Log(LoggingLevel.trace, string.Format("SQL: Attach history DB:{0}", cmdAttach.CommandText));
+                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL: Attach history DB:{0}", cmdAttach.CommandText));
                     cmdAttach.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.trace, string.Format("Attached history DB"));
+                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("Attached history DB"));
                 }
 
                 // Remove Page Urls
@@ -45,9 +45,9 @@ namespace QuavoZo
 
                     cmd.CommandText = faviconSQL.ToString();
 
-                    MitalixLogger.Log(LoggingLevel.trace, string.Format("SQL remove icon_mapping:{0}", cmd.CommandText));
+                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL remove icon_mapping:{0}", cmd.CommandText));
                     int faviconRowCount = cmd.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.debug, string.Format("Removed {0} favicons entries", faviconRowCount));
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Removed {0} favicons entries", faviconRowCount));
                 }
 
                 // Remove Favicons
@@ -65,9 +65,9 @@ namespace QuavoZo
 
                     cmd.CommandText = faviconSQL.ToString();
 
-                    MitalixLogger.Log(LoggingLevel.trace, string.Format("SQL remove favicons:{0}", cmd.CommandText));
+                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL remove favicons:{0}", cmd.CommandText));
                     int faviconRowCount = cmd.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.debug, string.Format("Removed {0} favicons entries", faviconRowCount));
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Removed {0} favicons entries", faviconRowCount));
                 }
 
                 // Remove Favicon Bitmaps
@@ -85,16 +85,16 @@ namespace QuavoZo
 
                     cmd.CommandText = faviconSQL.ToString();
 
-                    MitalixLogger.Log(LoggingLevel.trace, string.Format("SQL remove favicon_bitmaps:{0}", cmd.CommandText));
+                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL remove favicon_bitmaps:{0}", cmd.CommandText));
                     int faviconRowCount = cmd.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.debug, string.Format("Removed {0} favicon_bitmaps entries", faviconRowCount));
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Removed {0} favicon_bitmaps entries", faviconRowCount));
                 }
 
                 success = true;
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.exception, ex, "Clearing Chrome favicons");
+                MitalixLogger.Log(LoggingLevel.Error, ex, "Clearing Chrome favicons");
                 success = false;
             }
 
@@ -122,9 +122,9 @@ namespace QuavoZo
                         baseSQL.Append(" VACUUM;");
 
                         cmd.CommandText = baseSQL.ToString();
-                        MitalixLogger.Log(LoggingLevel.trace, string.Format("compress favicons:{0}", baseSQL.ToString()));
+                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("compress favicons:{0}", baseSQL.ToString()));
                         int rowCount = cmd.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.debug, string.Format("Compress favicons {0} entries", rowCount));
+                        MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Compress favicons {0} entries", rowCount));
                         success = true;
                     }
 
@@ -140,7 +140,7 @@ namespace QuavoZo
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.exception, ex, "Compressing Chrome favicons");
+                MitalixLogger.Log(LoggingLevel.Error, ex, "Compressing Chrome favicons");
                 success = false;
             }
 

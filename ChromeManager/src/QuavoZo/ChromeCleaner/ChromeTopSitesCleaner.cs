@@ -29,7 +29,7 @@ namespace QuavoZo
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.exception, ex, "Clearing Chrome top sites");
+                MitalixLogger.Log(LoggingLevel.Error, ex, "Clearing Chrome top sites");
                 return false;
             }
         }

@@ -1,8 +1,8 @@
 namespace MitalixLogging
 {
     /// <summary>
-    /// Logging levels, least detailed first. The parts log the same steps under different names,
-    /// so each level has its aliases.
+    /// Logging levels, least detailed first. The code logs under each level's first name; the other names stay,
+    /// as the log's level labels are written from the enum's names.
     /// </summary>
     public enum LoggingLevel
     {
