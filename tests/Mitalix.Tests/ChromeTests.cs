@@ -231,17 +231,17 @@ namespace Mitalix.Tests
                 options.IsAuditOnlyMode = options.chromeHistory = options.chromeCookies = options.chromeCookiesExpired = true;
                 options.chromeHistoryCount = options.chromeCookiesCount = 30;
                 options.chromeRemoveTempData = options.chromeRemoveDOMData = true;
-                long historyBefore = Db.Count(DataEntry.ChromeHistory, DataEntryUpdateType.rule1);
-                long cookiesBefore = Db.Count(DataEntry.Cookie, DataEntryUpdateType.rule1);
-                long expiredBefore = Db.Count(DataEntry.Cookie, DataEntryUpdateType.rule4);
+                long historyBefore = Db.Count(DataEntry.ChromeHistory, DataEntryUpdateType.TotalDelete);
+                long cookiesBefore = Db.Count(DataEntry.Cookie, DataEntryUpdateType.TotalDelete);
+                long expiredBefore = Db.Count(DataEntry.Cookie, DataEntryUpdateType.ExpiryDelete);
                 long cacheBefore = DataCounters.overallDataCounters.GetDiskTotal(DataEntry.ChromeTemp, DataEntryUpdateType.OverallTotal);
                 long domBefore = DataCounters.overallDataCounters.GetDiskTotal(DataEntry.ChromeDOM, DataEntryUpdateType.OverallTotal);
 
                 Assert.True(new ChromeHandler().AnalyseChrome(temp.Path, temp.Path, temp.Path, options));
 
-                Assert.Equal(2, Db.Count(DataEntry.ChromeHistory, DataEntryUpdateType.rule1) - historyBefore);
-                Assert.Equal(2, Db.Count(DataEntry.Cookie, DataEntryUpdateType.rule1) - cookiesBefore);
-                Assert.Equal(1, Db.Count(DataEntry.Cookie, DataEntryUpdateType.rule4) - expiredBefore);
+                Assert.Equal(2, Db.Count(DataEntry.ChromeHistory, DataEntryUpdateType.TotalDelete) - historyBefore);
+                Assert.Equal(2, Db.Count(DataEntry.Cookie, DataEntryUpdateType.TotalDelete) - cookiesBefore);
+                Assert.Equal(1, Db.Count(DataEntry.Cookie, DataEntryUpdateType.ExpiryDelete) - expiredBefore);
                 Assert.Equal(1000, DataCounters.overallDataCounters.GetDiskTotal(DataEntry.ChromeTemp, DataEntryUpdateType.OverallTotal) - cacheBefore);
                 Assert.Equal(300, DataCounters.overallDataCounters.GetDiskTotal(DataEntry.ChromeDOM, DataEntryUpdateType.OverallTotal) - domBefore);
                 Assert.Equal("4", Db.Rows(profile, "history", "SELECT count(*) FROM urls"));
@@ -269,7 +269,7 @@ namespace Mitalix.Tests
                 string[] cookies = File.ReadAllLines(Path.Combine(collection, "ChromeCookies_20261210090000_session.csv"));
                 string[] urls = File.ReadAllLines(Path.Combine(collection, "ChromeHistory_20261210090000_session.csv"));
                 // the cookie cleaner's last pass records the cookies that stay, under its own rule
-                var deletedCookies = cookies.Skip(1).Select(line => line.Split(',')).Where(record => record[4] != DataEntryUpdateType.total.ToString());
+                var deletedCookies = cookies.Skip(1).Select(line => line.Split(',')).Where(record => record[4] != DataEntryUpdateType.Unknown.ToString());
                 Assert.Equal(new[] { "\".blocked.com\"", "\".keysite.com\"", "\".old.com\"" }, deletedCookies.Select(record => record[5]).OrderBy(x => x));
                 Assert.Equal(new[] { "\"https://www.blocked.com/\"", "\"https://www.keysite.com/\"", "\"https://www.old.com/page\"" }, urls.Skip(1).Select(line => line.Split(',')[5]).OrderBy(x => x));
             }

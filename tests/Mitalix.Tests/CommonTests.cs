@@ -132,7 +132,7 @@ namespace Mitalix.Tests
                     string file;
                     using (var logger = new MitalixDataLogger(BrowserType.chrome, DataCollectionType.DeletedData, temp.Path, anonymous ? "Anon" : "Open", false, "20261210", 1, anonymous, "guid", true))
                     {
-                        logger.LogData(DataEntryUpdateType.rule2, "tracker.example.net", day, day, day, "_ga");
+                        logger.LogData(DataEntryUpdateType.ThirdPartyBaseDomainDelete, "tracker.example.net", day, day, day, "_ga");
                         file = logger.FileName;
                     }
                     Assert.EndsWith((anonymous ? "Anon" : "Open") + "_20261210_guid.csv", file);

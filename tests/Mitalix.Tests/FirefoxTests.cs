@@ -133,16 +133,16 @@ namespace Mitalix.Tests
                 long historyBefore = Db.Count(DataEntry.FirefoxHistory, DataEntryUpdateType.TotalDelete);
                 long cookiesBefore = Db.Count(DataEntry.FirefoxCookies, DataEntryUpdateType.TotalDelete);
                 long thirdPartyBefore = Db.Count(DataEntry.FirefoxCookies, DataEntryUpdateType.ThirdPartyBaseDomainDelete);
-                long cacheBefore = DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxTemp, DataEntryUpdateType.error);
-                long domBefore = DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxDOM, DataEntryUpdateType.error);
+                long cacheBefore = DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxTemp, DataEntryUpdateType.OverallTotal);
+                long domBefore = DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxDOM, DataEntryUpdateType.OverallTotal);
 
                 new FirefoxHandler().AnalyseFirefox(profile, local, profile, local, options);
 
                 Assert.Equal(2, Db.Count(DataEntry.FirefoxHistory, DataEntryUpdateType.TotalDelete) - historyBefore);
                 Assert.Equal(2, Db.Count(DataEntry.FirefoxCookies, DataEntryUpdateType.TotalDelete) - cookiesBefore);
                 Assert.Equal(1, Db.Count(DataEntry.FirefoxCookies, DataEntryUpdateType.ThirdPartyBaseDomainDelete) - thirdPartyBefore);
-                Assert.Equal(700, DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxTemp, DataEntryUpdateType.error) - cacheBefore);
-                Assert.Equal(500, DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxDOM, DataEntryUpdateType.error) - domBefore);
+                Assert.Equal(700, DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxTemp, DataEntryUpdateType.OverallTotal) - cacheBefore);
+                Assert.Equal(500, DataCounters.overallDataCounters.GetDiskTotal(DataEntry.firefoxDOM, DataEntryUpdateType.OverallTotal) - domBefore);
                 Assert.True(temp.Exists("roaming/storage/default/https+++site.com/ls/data.sqlite"));
                 Assert.Equal("6", Db.Rows(profile, "places.sqlite", "SELECT count(*) FROM moz_places"));
                 Assert.Equal("7", Db.Rows(profile, "cookies.sqlite", "SELECT count(*) FROM moz_cookies"));
@@ -167,7 +167,7 @@ namespace Mitalix.Tests
 
                 string[] cookies = File.ReadAllLines(Path.Combine(collection, "FirefoxCookies_20261210090000_session.csv"));
                 string[] places = File.ReadAllLines(Path.Combine(collection, "FirefoxHistory_20261210090000_session.csv"));
-                var deletedCookies = cookies.Skip(1).Select(line => line.Split(',')).Where(record => record[4] != DataEntryUpdateType.total.ToString());
+                var deletedCookies = cookies.Skip(1).Select(line => line.Split(',')).Where(record => record[4] != DataEntryUpdateType.Unknown.ToString());
                 Assert.Equal(new[] { "\".blocked.com\"", "\".keysite.com\"", "\".old.com\"" }, deletedCookies.Select(record => record[5]).OrderBy(x => x));
                 Assert.Equal(new[] { "\"https://www.blocked.com/\"", "\"https://www.keysite.com/\"", "\"https://www.old.com/page\"" }, places.Skip(1).Select(line => line.Split(',')[5]).OrderBy(x => x));
             }

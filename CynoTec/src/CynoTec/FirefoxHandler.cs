@@ -185,14 +185,14 @@ namespace CynoTec {
 					MitalixLogger.Log(LoggingLevel.Verbose, $"Temp cache folder {tempFolder}");
 					if (Directory.Exists(tempFolder) == true) {
 						long tempDirSize = fileManager.GetDirectorySize(tempFolder);
-						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxTemp, DataEntryUpdateType.error, tempDirSize);
+						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxTemp, DataEntryUpdateType.OverallTotal, tempDirSize);
 					}//if
 
 					tempFolder = $@"{secondaryProfileLocationFile}\offlinecache";
 					MitalixLogger.Log(LoggingLevel.Verbose, $"Temp offline folder {tempFolder}");
 					if (Directory.Exists(tempFolder) == true) {
 						long tempDirSize = fileManager.GetDirectorySize(tempFolder);
-						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxTemp, DataEntryUpdateType.error, tempDirSize);
+						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxTemp, DataEntryUpdateType.OverallTotal, tempDirSize);
 					}//if
 
 				}//if
@@ -206,7 +206,7 @@ namespace CynoTec {
 					MitalixLogger.Log(LoggingLevel.Verbose, $"DOM folder {domFolder}");
 					if (Directory.Exists(domFolder) == true) {
 						long domDirSize = fileManager.GetDirectorySize(domFolder);
-						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.error, domDirSize);
+						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.OverallTotal, domDirSize);
 					}//if
 
 					string domDBLocation = $@"{mainProfileLocation}\webappsstore.sqlite";
@@ -347,7 +347,7 @@ namespace CynoTec {
 					MitalixLogger.Log(LoggingLevel.Verbose, $"Temp cache folder {tempFolder}");
 					if (Directory.Exists(tempFolder) == true) {
 						long tempDirSize = fileManager.GetDirectorySize(tempFolder);
-						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxTemp, DataEntryUpdateType.saved, tempDirSize);
+						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxTemp, DataEntryUpdateType.ActionRemove, tempDirSize);
 
 						if (deleteFiles == true) {
 							fileManager.RemoveFolder(tempFolder, true, true);
@@ -358,7 +358,7 @@ namespace CynoTec {
 					MitalixLogger.Log(LoggingLevel.Verbose, $"Temp offline folder {tempFolder}");
 					if (Directory.Exists(tempFolder) == true) {
 						long tempDirSize = fileManager.GetDirectorySize(tempFolder);
-						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxTemp, DataEntryUpdateType.saved, tempDirSize);
+						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxTemp, DataEntryUpdateType.ActionRemove, tempDirSize);
 						if (deleteFiles == true) {
 							fileManager.RemoveFolder(tempFolder, true, true);
 						}//if
@@ -374,7 +374,7 @@ namespace CynoTec {
 					MitalixLogger.Log(LoggingLevel.Verbose, $"DOM folder {domFolder}");
 					if (Directory.Exists(domFolder) == true) {
 						long domDirSize = fileManager.GetDirectorySize(domFolder);
-						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.saved, domDirSize);
+						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.ActionRemove, domDirSize);
 						if (deleteFiles == true) {
 							fileManager.RemoveFolder(domFolder, true, true);
 						}//if
@@ -384,7 +384,7 @@ namespace CynoTec {
 					MitalixLogger.Log(LoggingLevel.Verbose, $"DOM folder {domFolder}");
 					if (Directory.Exists(domFolder) == true) {
 						long domDirSize = fileManager.GetDirectorySize(domFolder);
-						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.saved, domDirSize);
+						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.ActionRemove, domDirSize);
 						if (deleteFiles == true) {
 							fileManager.RemoveFolder(domFolder, true, true);
 						}//if
@@ -395,7 +395,7 @@ namespace CynoTec {
 					MitalixLogger.Log(LoggingLevel.Verbose, $"cookie DB {domDBLocation}");
 					if (File.Exists(domDBLocation) == true) {
 						long domDBSize = FileManager.GetFileSize(domDBLocation);
-						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.error, domDBSize);
+						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.OverallTotal, domDBSize);
 
 						//reset the browser 
 						if (deleteFiles == true) {

@@ -114,13 +114,13 @@ namespace QuavoZo
 
                 StringBuilder baseSQL = new StringBuilder();
                 baseSQL.Append(string.Format(" last_access_utc < {0} ", ConvertToUTC(today.AddDays(-retentionCount))));
-                OutputReportInformation(baseSQL.ToString(), null, null, DataEntryUpdateType.rule1);
+                OutputReportInformation(baseSQL.ToString(), null, null, DataEntryUpdateType.TotalDelete);
 
                 // Expired cookies
                 if (removeExpired)
                 {
                     string expiredSql = string.Format(" expires_utc < {0} ", ConvertToUTC(today));
-                    OutputReportInformation(expiredSql, null, null, DataEntryUpdateType.rule4);
+                    OutputReportInformation(expiredSql, null, null, DataEntryUpdateType.ExpiryDelete);
                 }
 
                 // Remove third party cookies
@@ -142,7 +142,7 @@ namespace QuavoZo
                 {
                     baseSQL.Clear();
                     baseSQL.Append(ThirdPartyCookieSql);
-                    OutputReportInformation(baseSQL.ToString(), null, null, DataEntryUpdateType.rule2);
+                    OutputReportInformation(baseSQL.ToString(), null, null, DataEntryUpdateType.ThirdPartyBaseDomainDelete);
                 }
 
                 // Remove third party cookies based on a name
@@ -155,11 +155,11 @@ namespace QuavoZo
                         baseSQL.Append(thirdPartyCookieList);
                         baseSQL.Append(" )) ");
 
-                        OutputReportInformation(baseSQL.ToString(), null, null, DataEntryUpdateType.rule3);
+                        OutputReportInformation(baseSQL.ToString(), null, null, DataEntryUpdateType.ThirdPartyDelete);
                     }
                 }
 
-                OutputReportInformation("", null, null, DataEntryUpdateType.total);
+                OutputReportInformation("", null, null, DataEntryUpdateType.Unknown);
 
                 success = true;
             }
@@ -324,7 +324,7 @@ namespace QuavoZo
                     baseSQL.Append(keySiteList);
                 }
 
-                OutputReportInformation(baseSQL.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.rule1);
+                OutputReportInformation(baseSQL.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.TotalDelete);
                 // The default is to remove in terms of retention period
                 RemoveData(baseSQL.ToString());
 
@@ -332,7 +332,7 @@ namespace QuavoZo
                 if (removeExpired)
                 {
                     string expiredSql = string.Format(" expires_utc < {0} ", ConvertToUTC(today));
-                    OutputReportInformation(expiredSql, dataLogger, azureDataLogger, DataEntryUpdateType.rule4);
+                    OutputReportInformation(expiredSql, dataLogger, azureDataLogger, DataEntryUpdateType.ExpiryDelete);
 
                     RemoveData(expiredSql);
                 }
@@ -343,7 +343,7 @@ namespace QuavoZo
                 // Remove the cookies if any
                 if (!string.IsNullOrEmpty(blackListedSites))
                 {
-                    OutputReportInformation(blackListedSites, dataLogger, azureDataLogger, DataEntryUpdateType.rule1);
+                    OutputReportInformation(blackListedSites, dataLogger, azureDataLogger, DataEntryUpdateType.TotalDelete);
 
                     RemoveData(blackListedSites);
                 }
@@ -373,7 +373,7 @@ namespace QuavoZo
                         baseSQL.Append(keySiteList);
                     }
 
-                    OutputReportInformation(baseSQL.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.rule2);
+                    OutputReportInformation(baseSQL.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.ThirdPartyBaseDomainDelete);
 
                     RemoveData(baseSQL.ToString());
                 }
@@ -393,13 +393,13 @@ namespace QuavoZo
                         }
                         baseSQL.Append(" )) ");
 
-                        OutputReportInformation(baseSQL.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.rule3);
+                        OutputReportInformation(baseSQL.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.ThirdPartyDelete);
 
                         RemoveData(baseSQL.ToString());
                     }
                 }
 
-                OutputReportInformation("", dataLogger, azureDataLogger, DataEntryUpdateType.total);
+                OutputReportInformation("", dataLogger, azureDataLogger, DataEntryUpdateType.Unknown);
 
                 success = true;
             }

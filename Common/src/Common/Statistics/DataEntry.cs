@@ -27,23 +27,16 @@ namespace LorlaTro
     }
 
     /// <summary>
-    /// What a count is of. The Chrome and Firefox parts count the same things under different names.
+    /// What a count is of; data collection writes these names in its Rule column
     /// </summary>
     public enum DataEntryUpdateType
     {
         TotalDelete, // retention and black list
-        rule1 = TotalDelete,
         ThirdPartyBaseDomainDelete,
-        rule2 = ThirdPartyBaseDomainDelete,
         ThirdPartyDelete, // third-party names
-        rule3 = ThirdPartyDelete,
         ExpiryDelete,
-        rule4 = ExpiryDelete,
         Unknown, // the last pass over all rows
-        total = Unknown,
-        error, // size found when analysing
-        OverallTotal = error,
-        saved, // size removed
-        ActionRemove = saved,
+        OverallTotal, // size found when analysing
+        ActionRemove, // size removed
     }
 }
