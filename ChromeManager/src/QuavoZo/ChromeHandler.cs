@@ -172,12 +172,12 @@ namespace QuavoZo
                         }
                     }
 
-                    string historyFileTemp = string.Format("{0}\\cookies", expandedDBPath);
-                    historyFileTemp = Environment.ExpandEnvironmentVariables(historyFileTemp);
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("cookies DB {0}", historyFileTemp));
-                    if (File.Exists(historyFileTemp))
+                    string cookiesFile = string.Format("{0}\\cookies", expandedDBPath);
+                    cookiesFile = Environment.ExpandEnvironmentVariables(cookiesFile);
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("cookies DB {0}", cookiesFile));
+                    if (File.Exists(cookiesFile))
                     {
-                        var uncompressedSize = FileManager.GetFileSize(historyFileTemp);
+                        var uncompressedSize = FileManager.GetFileSize(cookiesFile);
                         DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Chrome, uncompressedSize, 0);
                     }
                 }
@@ -185,23 +185,23 @@ namespace QuavoZo
                 if (processingOptions.chromeRemoveTempData)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Analysing Chrome temp data");
-                    string historyFileTemp = string.Format("{0}\\Cache", expandedDiskCachePath);
-                    historyFileTemp = Environment.ExpandEnvironmentVariables(historyFileTemp);
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Temp folder {0}", historyFileTemp));
-                    if (Directory.Exists(historyFileTemp))
+                    string directory = string.Format("{0}\\Cache", expandedDiskCachePath);
+                    directory = Environment.ExpandEnvironmentVariables(directory);
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Temp folder {0}", directory));
+                    if (Directory.Exists(directory))
                     {
-                        var uncompressedSize = fileManager.GetDirectorySize(historyFileTemp);
+                        var uncompressedSize = fileManager.GetDirectorySize(directory);
                         DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTemp, DataEntryUpdateType.OverallTotal,
                             uncompressedSize);
                     }
 
                     MitalixLogger.Log(LoggingLevel.Auditing, "Analysing Chrome temp media data");
-                    historyFileTemp = string.Format("{0}\\Media Cache", expandedDiskCachePath);
-                    historyFileTemp = Environment.ExpandEnvironmentVariables(historyFileTemp);
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Media folder {0}", historyFileTemp));
-                    if (Directory.Exists(historyFileTemp))
+                    directory = string.Format("{0}\\Media Cache", expandedDiskCachePath);
+                    directory = Environment.ExpandEnvironmentVariables(directory);
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Media folder {0}", directory));
+                    if (Directory.Exists(directory))
                     {
-                        var uncompressedSize = fileManager.GetDirectorySize(historyFileTemp);
+                        var uncompressedSize = fileManager.GetDirectorySize(directory);
                         DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTemp, DataEntryUpdateType.OverallTotal,
                             uncompressedSize);
                     }
@@ -210,12 +210,12 @@ namespace QuavoZo
                 if (processingOptions.chromeRemoveDOMData)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Analysing Chrome DOM data");
-                    string historyFileTemp = string.Format("{0}\\Local Storage", expandedUserDataPath);
-                    historyFileTemp = Environment.ExpandEnvironmentVariables(historyFileTemp);
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("DOM folder {0}", historyFileTemp));
-                    if (Directory.Exists(historyFileTemp))
+                    string directory = string.Format("{0}\\Local Storage", expandedUserDataPath);
+                    directory = Environment.ExpandEnvironmentVariables(directory);
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("DOM folder {0}", directory));
+                    if (Directory.Exists(directory))
                     {
-                        foreach (string file in Directory.EnumerateFiles(historyFileTemp))
+                        foreach (string file in Directory.EnumerateFiles(directory))
                         {
                             MitalixLogger.Log(LoggingLevel.Normal, string.Format("DOM folder check file {0}", file));
                             if (!file.ToLower().Contains("chrome-extension_"))
@@ -231,13 +231,13 @@ namespace QuavoZo
                 if (processingOptions.chromeRemovePepperFlash)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Analysing Chrome PepperFlash data");
-                    string historyFileTemp =
+                    string directory =
                         Environment.ExpandEnvironmentVariables(string.Format("{0}\\PepperFlash",
                             userDataLocationUnresolved));
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("PepperFlash folder {0}", historyFileTemp));
-                    if (Directory.Exists(historyFileTemp))
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("PepperFlash folder {0}", directory));
+                    if (Directory.Exists(directory))
                     {
-                        var uncompressedSize = fileManager.GetDirectorySize(historyFileTemp);
+                        var uncompressedSize = fileManager.GetDirectorySize(directory);
                         DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTemp, DataEntryUpdateType.OverallTotal,
                             uncompressedSize);
                     }
@@ -246,11 +246,11 @@ namespace QuavoZo
                 if (processingOptions.chromeRemovePNACL)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Analysing Chrome PNACL data");
-                    string historyFileTemp = Environment.ExpandEnvironmentVariables(string.Format("{0}\\PNACL", userDataLocationUnresolved));
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("PNACL folder {0}", historyFileTemp));
-                    if (Directory.Exists(historyFileTemp))
+                    string directory = Environment.ExpandEnvironmentVariables(string.Format("{0}\\PNACL", userDataLocationUnresolved));
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("PNACL folder {0}", directory));
+                    if (Directory.Exists(directory))
                     {
-                        var uncompressedSize = fileManager.GetDirectorySize(historyFileTemp);
+                        var uncompressedSize = fileManager.GetDirectorySize(directory);
                         DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTemp, DataEntryUpdateType.OverallTotal,
                             uncompressedSize);
                     }
@@ -259,20 +259,20 @@ namespace QuavoZo
                 if (processingOptions.chromeRemoveTempAndDumpFiles)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Analysing Chrome Temp and Dump data");
-                    string historyFileTemp = Environment.ExpandEnvironmentVariables(string.Format("{0}", userDataLocationUnresolved));
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Root directory folder {0}", historyFileTemp));
-                    if (Directory.Exists(historyFileTemp))
+                    string directory = Environment.ExpandEnvironmentVariables(string.Format("{0}", userDataLocationUnresolved));
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Root directory folder {0}", directory));
+                    if (Directory.Exists(directory))
                     {
                         var fileSystem = new FileSystem();
 
-                        fileSystem.Directory.GetFiles(historyFileTemp, "*.tmp", SearchOption.AllDirectories).ToList()
+                        fileSystem.Directory.GetFiles(directory, "*.tmp", SearchOption.AllDirectories).ToList()
                             .ForEach(x => 
                             { 
                                 var uncompressedSize = FileManager.GetFileSize(x);
                                 DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTemp, DataEntryUpdateType.OverallTotal, uncompressedSize);
                             });
 
-                        fileSystem.Directory.GetFiles(historyFileTemp, "*.dmp", SearchOption.AllDirectories).ToList()
+                        fileSystem.Directory.GetFiles(directory, "*.dmp", SearchOption.AllDirectories).ToList()
                             .ForEach(x =>
                             {
                                 var uncompressedSize = FileManager.GetFileSize(x);
@@ -461,18 +461,18 @@ namespace QuavoZo
                 if (processingDetails.chromeRemoveTempData)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Processing Chrome temp data");
-                    string historyFileTemp = string.Format("{0}\\Cache", diskCacheLocation);
-                    historyFileTemp = Environment.ExpandEnvironmentVariables(historyFileTemp);
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Temp folder {0}", historyFileTemp));
-                    if (Directory.Exists(historyFileTemp))
+                    string directory = string.Format("{0}\\Cache", diskCacheLocation);
+                    directory = Environment.ExpandEnvironmentVariables(directory);
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Temp folder {0}", directory));
+                    if (Directory.Exists(directory))
                     {
                         status = true;
-                        var uncompressedSize = fileManager.GetDirectorySize(historyFileTemp);
+                        var uncompressedSize = fileManager.GetDirectorySize(directory);
                         DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTemp, DataEntryUpdateType.ActionRemove,
                             uncompressedSize);
                         if (removeFiles)
                         {
-                            fileManager.RemoveFolder(historyFileTemp, true, true);
+                            fileManager.RemoveFolder(directory, true, true);
                         }
                     }
                 }
@@ -480,18 +480,18 @@ namespace QuavoZo
                 if (processingDetails.chromeRemoveTempData)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Processing Chrome temp media data");
-                    string historyFileTemp = string.Format("{0}\\Media Cache", diskCacheLocation);
-                    historyFileTemp = Environment.ExpandEnvironmentVariables(historyFileTemp);
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Media folder {0}", historyFileTemp));
-                    if (Directory.Exists(historyFileTemp))
+                    string directory = string.Format("{0}\\Media Cache", diskCacheLocation);
+                    directory = Environment.ExpandEnvironmentVariables(directory);
+                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Media folder {0}", directory));
+                    if (Directory.Exists(directory))
                     {
                         status = true;
-                        var uncompressedSize = fileManager.GetDirectorySize(historyFileTemp);
+                        var uncompressedSize = fileManager.GetDirectorySize(directory);
                         DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTemp, DataEntryUpdateType.ActionRemove,
                             uncompressedSize);
                         if (removeFiles)
                         {
-                            fileManager.RemoveFolder(historyFileTemp, true, true);
+                            fileManager.RemoveFolder(directory, true, true);
                         }
                     }
                 }
