@@ -178,14 +178,14 @@ namespace CynoTec
                     using (SQLiteDataReader sqlData = sqlQuery.ExecuteReader())
                     {
                         // Parse all days
-                        DateTime deadChangeLine = today;
+                        DateTime lastRetentionDay = today;
                         while (sqlData.Read() && currRetentionPeriod < retentionCount)
                         {
                             currRetentionPeriod++;
-                            deadChangeLine = DateTime.Parse(sqlData["dayItem"].ToString());
+                            lastRetentionDay = DateTime.Parse(sqlData["dayItem"].ToString());
                         }
 
-                        currRetentionPeriod = today.Subtract(deadChangeLine).Days;
+                        currRetentionPeriod = today.Subtract(lastRetentionDay).Days;
                         sqlData.Close();
                     }
                 }
@@ -252,14 +252,14 @@ namespace CynoTec
                         using (SQLiteDataReader sqlData = sqlQuery.ExecuteReader())
                         {
                             // Parse all days
-                            DateTime deadChangeLine = today;
+                            DateTime lastRetentionDay = today;
                             while (sqlData.Read() && currRetentionPeriod < retentionCount)
                             {
                                 currRetentionPeriod++;
-                                deadChangeLine = DateTime.Parse(sqlData["dayItem"].ToString());
+                                lastRetentionDay = DateTime.Parse(sqlData["dayItem"].ToString());
                             }
 
-                            currRetentionPeriod = today.Subtract(deadChangeLine).Days;
+                            currRetentionPeriod = today.Subtract(lastRetentionDay).Days;
                             sqlData.Close();
                         }
                     }

@@ -46,16 +46,16 @@ namespace CynoTec {
 					if (section != "GENERAL") {
 						bool isRelative = profileProcessor.GetEntry(section, "IsRelative", false);
 						string name = profileProcessor.GetEntry(section, "Name", "Unknown");  //not important
-						string pathI = profileProcessor.GetEntry(section, "Path", ".");  //.\\8hijk2244.auditmode
+						string profilePath = profileProcessor.GetEntry(section, "Path", ".");  //.\\8hijk2244.auditmode
 
 						MitalixLogger.Log(LoggingLevel.Auditing, $"Processing profile folder {name}");
 
-						string profileLocation = pathI;
-						string profileFolderLocationPathAppData = pathI;
+						string profileLocation = profilePath;
+						string profileFolderLocationPathAppData = profilePath;
 
 						if (isRelative == true) {
-							profileLocation = $@"{profileFolder}\{pathI}".Replace("/", @"\");
-							profileFolderLocationPathAppData = $@"{secondaryFolder}\{pathI}".Replace("/", @"\");
+							profileLocation = $@"{profileFolder}\{profilePath}".Replace("/", @"\");
+							profileFolderLocationPathAppData = $@"{secondaryFolder}\{profilePath}".Replace("/", @"\");
 						}//if
 
 						profileFolders.Add(name, new string[] { profileLocation, profileFolderLocationPathAppData });
@@ -74,16 +74,16 @@ namespace CynoTec {
 				if (section != "GENERAL") {
 					bool isRelative = iniEntries.GetEntry(section, "IsRelative", false);
 					string name = iniEntries.GetEntry(section, "Name", "Unknown");  //not important
-					string pathI = iniEntries.GetEntry(section, "Path", ".");  //.\\8hijk2244.auditmode
+					string profilePath = iniEntries.GetEntry(section, "Path", ".");  //.\\8hijk2244.auditmode
 
 					MitalixLogger.Log(LoggingLevel.Auditing, $"Processing profile {name}");
 
-					string profileLocation = pathI;
-					string profileLocationPathAppData = pathI;
+					string profileLocation = profilePath;
+					string profileLocationPathAppData = profilePath;
 
 					if (isRelative == true) {
-						profileLocation = $@"%userprofile%\AppData\Roaming\Mozilla\Firefox\{pathI}".Replace("/", @"\");
-						profileLocationPathAppData = $@"%userprofile%\AppData\Local\Mozilla\Firefox\{pathI}".Replace("/", @"\");
+						profileLocation = $@"%userprofile%\AppData\Roaming\Mozilla\Firefox\{profilePath}".Replace("/", @"\");
+						profileLocationPathAppData = $@"%userprofile%\AppData\Local\Mozilla\Firefox\{profilePath}".Replace("/", @"\");
 					}//if
 
 					ProcessProfile(profileLocation, profileLocationPathAppData, profileLocation, profileLocationPathAppData, processingOptions);
