@@ -503,8 +503,7 @@ namespace CalmeVel
 
                                             try
                                             {
-                                                string line1 = dataElements[expiryDateRowIndex];
-                                                expiryTime = ((long)(uint.Parse(dataElements[expiryDateRowIndex + 1])) << 32) | uint.Parse(line1);
+                                                expiryTime = ((long)uint.Parse(dataElements[expiryDateRowIndex + 1]) << 32) | uint.Parse(dataElements[expiryDateRowIndex]);
 
                                                 try
                                                 {
@@ -808,7 +807,7 @@ namespace CalmeVel
                 }
                 catch (Exception e)
                 {
-                    MitalixLogger.Log(LoggingLevel.Trace, e, string.Format("Failed to remove container entries"));
+                    MitalixLogger.Log(LoggingLevel.Trace, e, "Failed to remove container entries");
                 }
                 finally
                 {
@@ -879,7 +878,7 @@ namespace CalmeVel
                 }
                 catch (Exception e)
                 {
-                    MitalixLogger.Log(LoggingLevel.Trace, e, string.Format("Failed to remove container entries"));
+                    MitalixLogger.Log(LoggingLevel.Trace, e, "Failed to remove container entries");
                 }
                 finally
                 {
@@ -952,7 +951,7 @@ namespace CalmeVel
                 }
                 catch (Exception e)
                 {
-                    MitalixLogger.Log(LoggingLevel.Trace, e, string.Format("Failed to remove container entries"));
+                    MitalixLogger.Log(LoggingLevel.Trace, e, "Failed to remove container entries");
                 }
                 finally
                 {
@@ -1051,7 +1050,7 @@ namespace CalmeVel
             byte[] retrievedVar = Api.RetrieveColumn(sessionId, table, columnId);
 
             if (retrievedVar != null)
-                returnString = Encoding.Unicode.GetString(retrievedVar).ToString().TrimEnd('\0');
+                returnString = Encoding.Unicode.GetString(retrievedVar).TrimEnd('\0');
 
             return returnString;
         }
@@ -1065,11 +1064,11 @@ namespace CalmeVel
             {
                 if (retrievedVar.Length > 1 && retrievedVar[1] == '\0')
                 {
-                    returnString = Encoding.Unicode.GetString(retrievedVar).ToString().TrimEnd('\0');
+                    returnString = Encoding.Unicode.GetString(retrievedVar).TrimEnd('\0');
                 }
                 else
                 {
-                    returnString = Encoding.ASCII.GetString(retrievedVar).ToString().TrimEnd('\0');
+                    returnString = Encoding.ASCII.GetString(retrievedVar).TrimEnd('\0');
                 }
             }
 

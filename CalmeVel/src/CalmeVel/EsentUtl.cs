@@ -156,7 +156,7 @@ namespace CalmeVel
                 if (err.Length > 0)
                 {
                     StringBuilder sb = new StringBuilder();
-                    sb.Append(String.Format("\tStdErr details\r\n"));
+                    sb.Append("\tStdErr details\r\n");
                     foreach (String s in err)
                     {
                         sb.Append(String.Format("\t\t{0}\r\n", s));
@@ -168,7 +168,7 @@ namespace CalmeVel
                 if (info.Length > 0)
                 {
                     StringBuilder sb = new StringBuilder();
-                    sb.Append(String.Format("\tStdOut details\r\n"));
+                    sb.Append("\tStdOut details\r\n");
                     foreach (String s in info)
                     {
                         sb.Append(String.Format("\t\t{0}\r\n", s));
@@ -181,8 +181,7 @@ namespace CalmeVel
 
         private String GetEsentUtlExeName()
         {
-            Environment.SpecialFolder sysDir = Environment.SpecialFolder.System;
-            String utlPath = Path.Combine(Environment.GetFolderPath(sysDir), "esentutl.exe");
+            String utlPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "esentutl.exe");
             MitalixLogger.Log(LoggingLevel.Normal, String.Format("looking for esentutl at {0}", utlPath));
             return utlPath;
         }

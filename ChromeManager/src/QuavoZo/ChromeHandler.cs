@@ -81,7 +81,7 @@ namespace QuavoZo
 
         public string ExpandChomeVars(string sourceString)
         {
-            var expandedString = Environment.ExpandEnvironmentVariables(sourceString.ToLower()
+            return Environment.ExpandEnvironmentVariables(sourceString.ToLower()
                 .Replace("${user_name}", "%USERNAME%")
                 .Replace("${machine_name}", "%COMPUTERNAME%")
                 .Replace("${local_app_data}", "%LOCALAPPDATA%")
@@ -92,8 +92,6 @@ namespace QuavoZo
                 .Replace("${client_name}", "%CLIENTNAME%")
                 .Replace("${session_name}", "%SESSIONNAME%")
                 .Replace("${documents}", Environment.GetFolderPath(Environment.SpecialFolder.Personal)));
-
-            return expandedString;
         }
 
         public bool AnalyseChrome(string dbLocationUnresolved, string userDataLocationUnresolved, string diskCacheLocationUnresolved, MitalixProcessingOptions processingOptions)
@@ -259,7 +257,7 @@ namespace QuavoZo
                 if (processingOptions.chromeRemoveTempAndDumpFiles)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Analysing Chrome Temp and Dump data");
-                    string directory = Environment.ExpandEnvironmentVariables(string.Format("{0}", userDataLocationUnresolved));
+                    string directory = Environment.ExpandEnvironmentVariables(userDataLocationUnresolved);
                     MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Root directory folder {0}", directory));
                     if (Directory.Exists(directory))
                     {
@@ -501,7 +499,7 @@ namespace QuavoZo
                     MitalixLogger.Log(LoggingLevel.Auditing, "Processing Chrome temporary cache data");
 
                     string applicationCacheDirectory = Environment.ExpandEnvironmentVariables(string.Format("{0}\\Application Cache", diskCacheLocation));
-                    string cacheDirectory = Environment.ExpandEnvironmentVariables(string.Format("{0}\\Cache", diskCacheLocation));;
+                    string cacheDirectory = Environment.ExpandEnvironmentVariables(string.Format("{0}\\Cache", diskCacheLocation));
 
                     MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Deleting folder: {0}", applicationCacheDirectory));
                     MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Deleting folder: {0}", cacheDirectory));
@@ -537,8 +535,8 @@ namespace QuavoZo
                 if (processingDetails.chromeRemoveTempAndDumpFiles && removeFiles)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Processing temporary and crash dump files");
-                    if (!chromeCleaner.DeleteFiles(string.Format("{0}", userDataLocation), "*.tmp", true)
-                        || !chromeCleaner.DeleteFiles(string.Format("{0}", userDataLocation), "*.dmp", true))
+                    if (!chromeCleaner.DeleteFiles(userDataLocation, "*.tmp", true)
+                        || !chromeCleaner.DeleteFiles(userDataLocation, "*.dmp", true))
                     {
                         MitalixLogger.Log(LoggingLevel.Error, "Failed cleaning up the temporary files");
                         status = false;

@@ -46,7 +46,7 @@ namespace CynoTec
                     // Parse each entry in cookies, ready to be processed
                     while (sqlData.Read())
                     {
-                        CookieDetails cookieEntry = new CookieDetails()
+                        yield return new CookieDetails()
                         {
                             cookieURL = sqlData["host"].ToString(),
                             cookieName = sqlData["name"].ToString(),
@@ -54,8 +54,6 @@ namespace CynoTec
                             expiredTime = ConvertFromUTC(long.Parse(sqlData["expiry"].ToString()) * 1000000),
                             lastAccessedTime = ConvertFromUTC(long.Parse(sqlData["lastaccessed"].ToString()))
                         };
-
-                        yield return cookieEntry;
                     }
 
                     sqlData.Close();
@@ -92,7 +90,7 @@ namespace CynoTec
                         sqlAttach.CommandText = string.Format("attach '{0}' as historyDB;", GenerateDBLocation("places.sqlite").Replace("'", "''"));
                         MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL: Attach history DB:{0}", sqlAttach.CommandText));
                         sqlAttach.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("Attached history DB"));
+                        MitalixLogger.Log(LoggingLevel.Trace, "Attached history DB");
                     }
                 }
 
@@ -303,7 +301,7 @@ namespace CynoTec
                         sqlAttach.CommandText = string.Format("attach '{0}' as historyDB;", GenerateDBLocation("places.sqlite").Replace("'", "''"));
                         MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL: Attach history DB:{0}", sqlAttach.CommandText));
                         sqlAttach.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("Attached history DB"));
+                        MitalixLogger.Log(LoggingLevel.Trace, "Attached history DB");
                     }
                 }
 

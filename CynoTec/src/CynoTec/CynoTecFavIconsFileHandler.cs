@@ -31,7 +31,7 @@ namespace CynoTec
                     sqlAttach.CommandText = string.Format("attach '{0}' as historyDB;", GenerateDBLocation("places.sqlite").Replace("'", "''"));
                     MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL: Attach history DB:{0}", sqlAttach.CommandText));
                     sqlAttach.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("Attached history DB"));
+                    MitalixLogger.Log(LoggingLevel.Trace, "Attached history DB");
                 }
 
                 using (SQLiteCommand sqlQuery = _sqlDB.CreateCommand())

@@ -74,7 +74,7 @@ namespace CynoTec
             {
                 if (INISections[section.ToUpper()].ContainsKey(sectionEntry.ToUpper()))
                 {
-                    retValue = (INISections[section.ToUpper()][sectionEntry.ToUpper()] == "1")?true:false;
+                    retValue = INISections[section.ToUpper()][sectionEntry.ToUpper()] == "1";
                 }
             }
 

@@ -134,7 +134,7 @@ namespace QuavoZo
                         cmdAttach.Parameters.AddWithValue("@dbLocation", GenerateDBLocation("history"));
                         MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL: Attach history DB:{0}", cmdAttach.CommandText));
                         cmdAttach.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("Attached history DB"));
+                        MitalixLogger.Log(LoggingLevel.Trace, "Attached history DB");
                     }
                 }
 
@@ -359,7 +359,7 @@ namespace QuavoZo
                         cmdAttach.Parameters.AddWithValue("@dbLocation", GenerateDBLocation("history"));
                         MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL: Attach history DB:{0}", cmdAttach.CommandText));
                         cmdAttach.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Trace, string.Format("Attached history DB"));
+                        MitalixLogger.Log(LoggingLevel.Trace, "Attached history DB");
                     }
                 }
 
@@ -463,7 +463,7 @@ namespace QuavoZo
                     }
                     reader.Close();
                 }
-                MitalixLogger.Log(LoggingLevel.Trace, string.Format("Cookie report SQL completed"));
+                MitalixLogger.Log(LoggingLevel.Trace, "Cookie report SQL completed");
 
                 // Update the data counters
                 DataCounters.overallDataCounters.UpdateCounterTotals(DataEntry.Cookie, dataType, count);

@@ -27,7 +27,7 @@ namespace QuavoZo
                     cmdAttach.Parameters.AddWithValue("@dbLocation", GenerateDBLocation("history"));
                     MitalixLogger.Log(LoggingLevel.Trace, string.Format("SQL: Attach history DB:{0}", cmdAttach.CommandText));
                     cmdAttach.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Trace, string.Format("Attached history DB"));
+                    MitalixLogger.Log(LoggingLevel.Trace, "Attached history DB");
                 }
 
                 // Remove Page Urls
