@@ -6,7 +6,7 @@ using LorlaTro;
 using MitalixLogging;
 
 namespace CynoTec {
-	#region CynoTecRoutines
+	#region FirefoxHandler
 	public class FirefoxHandler {
 
 		#region Members
@@ -409,7 +409,7 @@ namespace CynoTec {
 
 		#endregion //ProcessFireFox
 
-	}//CynoTecRoutines
-	#endregion //CynoTecRoutines
+	}//FirefoxHandler
+	#endregion //FirefoxHandler
 
 }//CynoTec
