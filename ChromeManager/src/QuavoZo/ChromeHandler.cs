@@ -504,7 +504,7 @@ namespace QuavoZo
                     MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Deleting folder: {0}", applicationCacheDirectory));
                     MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Deleting folder: {0}", cacheDirectory));
                     if (!chromeCleaner.DeleteDirectory(applicationCacheDirectory, true)
-                        || !chromeCleaner.DeleteDirectory(cacheDirectory, true))
+                        | !chromeCleaner.DeleteDirectory(cacheDirectory, true))
                     {
                         MitalixLogger.Log(LoggingLevel.Error, "Failed cleaning up the temporary cache data");
                         status = false;
@@ -519,7 +519,10 @@ namespace QuavoZo
                         string.Format("{0}\\PepperFlash", userDataLocation));
 
                     MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Deleting folder: {0}", directory));
-                    status = chromeCleaner.DeleteDirectory(directory, true);
+                    if (!chromeCleaner.DeleteDirectory(directory, true))
+                    {
+                        status = false;
+                    }
                 }
 
                 if (processingDetails.chromeRemovePNACL && removeFiles)
@@ -529,14 +532,17 @@ namespace QuavoZo
                     string directory = Environment.ExpandEnvironmentVariables(string.Format("{0}\\pnacl", userDataLocation));
 
                     MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Deleting folder: {0}", directory));
-                    status = chromeCleaner.DeleteDirectory(directory, true);
+                    if (!chromeCleaner.DeleteDirectory(directory, true))
+                    {
+                        status = false;
+                    }
                 }
 
                 if (processingDetails.chromeRemoveTempAndDumpFiles && removeFiles)
                 {
                     MitalixLogger.Log(LoggingLevel.Auditing, "Processing temporary and crash dump files");
                     if (!chromeCleaner.DeleteFiles(userDataLocation, "*.tmp", true)
-                        || !chromeCleaner.DeleteFiles(userDataLocation, "*.dmp", true))
+                        | !chromeCleaner.DeleteFiles(userDataLocation, "*.dmp", true))
                     {
                         MitalixLogger.Log(LoggingLevel.Error, "Failed cleaning up the temporary files");
                         status = false;

@@ -62,7 +62,7 @@ namespace QuavoZo.Extensions
         {
             return _fileSystem.Directory.GetDirectories(extensionId)
                 .Select(versionFolder => _fileSystem.Path.GetFileName(versionFolder))
-                .OrderBy(version => version, StringComparer.Ordinal).ToList();
+                .OrderBy(version => string.Concat(version.Split('.', '_').Select(part => part.PadLeft(10, '0'))), StringComparer.Ordinal).ToList();
         }
     }
 }

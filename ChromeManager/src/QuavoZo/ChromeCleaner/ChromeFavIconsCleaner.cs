@@ -136,7 +136,7 @@ namespace QuavoZo
 
                 long mainDBSizeEnd = FileManager.GetFileSize(_dbLocation);
 
-                DataCounters.overallDataCounters.UpdateCompressionStats(DbType.cookies, mainDBSizeStart, mainDBSizeEnd);
+                DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Chrome, mainDBSizeStart, mainDBSizeEnd);
             }
             catch (Exception ex)
             {
