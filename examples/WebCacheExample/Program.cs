@@ -72,8 +72,7 @@ namespace WebCacheExample
 
             EsentUtl esentUtl = new EsentUtl();
             Console.WriteLine("Recovered: {0}", esentUtl.RecoverDB(args[0]));
-            esentUtl.DefragDB(args[1]);
-            Console.WriteLine("Defragmented {0}", args[1]);
+            Console.WriteLine("Defragmented {0}: {1}", args[1], esentUtl.DefragDB(args[1]));
             return 0;
         }
     }

@@ -72,7 +72,7 @@ namespace CalmeVel
                 SetSafeWorkingDirectories();
                 _instance = new Instance("WebCacheDb", "Web Cache Database", TermGrbit.Complete);
                 _instance.Init();
-                SetGlobalJetSystemParameter(JET_param.NoInformationEvent, esentEventLogging ? 1 : 0);
+                SetGlobalJetSystemParameter(JET_param.NoInformationEvent, esentEventLogging ? 0 : 1);
                 _sessionMain = new Session(_instance);
                 ReportJetFailure(Api.JetAttachDatabase(_sessionMain, _dbFilename, AttachDatabaseGrbit.DeleteCorruptIndexes | Windows8Grbits.EnableAttachDbBackgroundMaintenance), "Attach DB");
                 ReportJetFailure(Api.JetOpenDatabase(_sessionMain, _dbFilename, null, out _dbId, OpenDatabaseGrbit.None), "Open DB");
@@ -80,7 +80,7 @@ namespace CalmeVel
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, string.Format("Failed to open DB", _dbFilename));
+                MitalixLogger.Log(LoggingLevel.Error, ex, string.Format("Failed to open DB {0}", _dbFilename));
 
             }
 
@@ -110,6 +110,7 @@ namespace CalmeVel
                     _instance.Dispose();
                     _instance = null;
                 }
+                s = true;
             }
             catch (Exception ex)
             {
@@ -879,6 +880,7 @@ namespace CalmeVel
                 catch (Exception e)
                 {
                     MitalixLogger.Log(LoggingLevel.Trace, e, "Failed to remove container entries");
+                    return false;
                 }
                 finally
                 {
@@ -952,6 +954,7 @@ namespace CalmeVel
                 catch (Exception e)
                 {
                     MitalixLogger.Log(LoggingLevel.Trace, e, "Failed to remove container entries");
+                    return false;
                 }
                 finally
                 {

@@ -13,7 +13,7 @@ namespace CalmeVel
         [DllImport("user32.dll", SetLastError = false)]
         static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
         [DllImport("user32.dll", SetLastError = false)]
-        static extern IntPtr SendMessage(IntPtr hwnd, uint msg, Int64 wParam, Int32 lParam);
+        static extern IntPtr SendMessage(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam);
 
         // Win32 consts
         private const uint GW_ENABLEDPOPUP = 6;
@@ -26,12 +26,13 @@ namespace CalmeVel
         public EsentUtl() { }
 
 
-        public void RepairDB(string dbName)
+        public bool RepairDB(string dbName)
         {
             MitalixLogger.FunctionEnter();
+            bool retVal = false;
             try
             {
-                RunEsentUtility(String.Format("/p \"{0}\" /o", dbName), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+                retVal = RunEsentUtility(String.Format("/p \"{0}\" /o", dbName), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
             }
             catch (Exception e)
             {
@@ -40,6 +41,7 @@ namespace CalmeVel
                 throw;
             }
             MitalixLogger.FunctionExit();
+            return retVal;
         }
 
 
@@ -105,13 +107,14 @@ namespace CalmeVel
         }
 
 
-        public void DefragDB(String dbName)
+        public bool DefragDB(String dbName)
         {
             MitalixLogger.FunctionEnter();
             String exe = GetEsentUtlExeName();
+            bool retVal = false;
             try
             {
-                RunEsentUtility(String.Format("/d \"{0}\" /v", dbName), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+                retVal = RunEsentUtility(String.Format("/d \"{0}\" /v", dbName), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
             }
             catch (Exception e)
             {
@@ -120,6 +123,7 @@ namespace CalmeVel
                 throw;
             }
             MitalixLogger.FunctionExit();
+            return retVal;
         }
 
 
@@ -194,7 +198,7 @@ namespace CalmeVel
             IntPtr topWindow = wProc.MainWindowHandle;
             for (IntPtr h = GetWindow(topWindow, GW_ENABLEDPOPUP), last = IntPtr.Zero; h != IntPtr.Zero && h != topWindow && h != last; last = h, h = GetWindow(topWindow, GW_ENABLEDPOPUP))
             {
-                SendMessage(h, WM_SYSCOMMAND, SC_CLOSE, 0);
+                SendMessage(h, WM_SYSCOMMAND, (IntPtr)SC_CLOSE, IntPtr.Zero);
             }
         }
     }

@@ -12,8 +12,8 @@ namespace CalmeVel {
             this.process = process;
         }
 
-        public string[] standardOutput => vstandardOutput.ToArray();
-        public string[] standardError => vstandardError.ToArray();
+        public string[] standardOutput { get { lock (vstandardOutput) { return vstandardOutput.ToArray(); } } }
+        public string[] standardError { get { lock (vstandardError) { return vstandardError.ToArray(); } } }
         public bool HasExited => process.HasExited;
         public int ExitCode => process.ExitCode;
         public nint MainWindowHandle => process.MainWindowHandle;
@@ -47,12 +47,21 @@ namespace CalmeVel {
             return process.WaitForInputIdle(milliseconds);
         }
 
+        // the handlers run on pool threads, and the end of a stream comes as null, which is no line
         private void outputHandler(object sender, DataReceivedEventArgs outline) {
-            vstandardOutput.Add(outline.Data ?? string.Empty);
+            if (outline.Data != null) {
+                lock (vstandardOutput) {
+                    vstandardOutput.Add(outline.Data);
+                }
+            }
         }
 
         private void errHandler(object sender, DataReceivedEventArgs outline) {
-            vstandardError.Add(outline.Data ?? string.Empty);
+            if (outline.Data != null) {
+                lock (vstandardError) {
+                    vstandardError.Add(outline.Data);
+                }
+            }
         }
     }
 }
