@@ -395,7 +395,7 @@ namespace CynoTec {
 					MitalixLogger.Log(LoggingLevel.Verbose, $"cookie DB {domDBLocation}");
 					if (File.Exists(domDBLocation) == true) {
 						long domDBSize = FileManager.GetFileSize(domDBLocation);
-						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.OverallTotal, domDBSize);
+						DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.firefoxDOM, DataEntryUpdateType.ActionRemove, domDBSize);
 
 						//reset the browser 
 						if (deleteFiles == true) {

@@ -29,15 +29,18 @@ namespace CynoTec
                         if (lineEntry.StartsWith("["))
                         {
                             lineEntry = lineEntry.Trim('[').Trim(']').ToUpper();
-                            INISections.Add(lineEntry, new Dictionary<string, string>());
+                            if (!INISections.ContainsKey(lineEntry))
+                            {
+                                INISections.Add(lineEntry, new Dictionary<string, string>());
+                            }
                             currSection = lineEntry;
                         }
                         else if (currSection != "")
                         {
-                            string[] data = lineEntry.Split(new char[] { '=' });
+                            string[] data = lineEntry.Split(new char[] { '=' }, 2);
                             if (data.Length == 2)
                             {
-                                INISections[currSection].Add(data[0].Trim().ToUpper(), data[1].Trim());
+                                INISections[currSection][data[0].Trim().ToUpper()] = data[1].Trim();
                             }
                         }
                     }
